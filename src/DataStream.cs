@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+
+namespace com.dalrodor.modbus
+{
+    /// <summary>
+    /// MemoryStream over a received frame, with readers for fixed-width values.
+    /// </summary>
+    public class DataStream : MemoryStream
+    {
+
+        private byte[] byteArrData;
+
+        public DataStream(byte[] byteArrData)
+            : base(byteArrData)
+        {
+            this.byteArrData = byteArrData;
+        }
+
+        public byte ReadByteA()
+        {
+            // ReadByte returns -1 at the end of the stream, and the cast turns that into 0xFF.
+            return (byte)this.ReadByte();
+        }
+
+        public Int16 ReadShort()
+        {
+            byte[] longBuffer = new byte[2];
+            // Read's return value is ignored, so near the end of the stream the missing bytes stay
+            // zero. The result uses BitConverter, which is machine byte order, little-endian on
+            // x86.
+            this.Read(longBuffer, 0, 2);
+            return BitConverter.ToInt16(longBuffer, 0);
+        }
+
+        public Int32 ReadInt()
+        {
+            byte[] longBuffer = new byte[4];
+            this.Read(longBuffer, 0, 4);
+            return BitConverter.ToInt32(longBuffer, 0);
+        }
+
+        public Int64 ReadLong()
+        {
+            byte[] longBuffer = new byte[8];
+            this.Read(longBuffer, 0, 8);
+            return BitConverter.ToInt64(longBuffer, 0);
+        }
+
+        public float ReadFloat(byte[] byteArrFloat)
+        {
+            double convertedDouble = BitConverter.ToDouble(byteArrFloat, 0);
+            float convertedFloat = (float)convertedDouble;
+            return convertedFloat;
+        }
+
+        public byte[] ReadBytes()
+        {
+            // Takes everything from the current position to the end; this is empty when the stream
+            // has already been read to the end.
+            Int32 iByteToRead = (Int32)(this.Length - this.Position);
+            byte[] byteArrToReturn = new byte[iByteToRead];
+            for (Int32 iIndex = 0; iIndex < iByteToRead; iIndex++)
+            {
+                byteArrToReturn[iIndex] = ReadByteA();
+            }
+            return byteArrToReturn;
+        }
+
+        
+    }
+}

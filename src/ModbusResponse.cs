@@ -1,0 +1,155 @@
+using System;
+using com.dalrodor.util;
+using com.dalrodor.modbus.util;
+
+namespace com.dalrodor.modbus
+{
+    public class ModbusResponse
+    {
+        private byte[] byteArrResponseFrame;
+        private byte[] byteArrFrameData;
+        private Int32 iDataLength ;
+
+
+        protected DataStream objDataStream ;
+
+        enumResponseState enumResponseStateValue;
+
+
+        internal ModbusResponse()
+        {
+
+        }
+
+     internal static ModbusResponse GetInsance(byte[] byteArrResponseFrame)
+     {
+         ModbusResponse objModbusResponse  = new ModbusResponse();
+
+         if (byteArrResponseFrame != null && byteArrResponseFrame.Length > 0)
+         {
+             GeneralUtility.TraceService("Aq_ModbusResponse.txt", " modbusresponse getinstance " );
+             GeneralUtility.TraceService("Aq_ModbusResponse.txt", " bytearrleng " + byteArrResponseFrame.Length.ToString());
+             byte byteFunctionCode = byteArrResponseFrame[1] ;
+               GeneralUtility.TraceService("Aq_ModbusResponse.txt", "byteFunctionCode : " + byteFunctionCode.ToString());
+             GeneralUtility.TraceService("Aq_ModbusResponse.txt", "byteAray wihtout mbap : " + ByteUtility.ByteArrayToString(byteArrResponseFrame));
+            objModbusResponse.SetState(enumResponseState.SUCCESSFULL);
+              GeneralUtility.TraceService("Aq_ModbusResponse.txt", "State : " + objModbusResponse.GetState().ToString());
+
+
+         if ((byteFunctionCode & 0x80) != 0)
+         {
+             return new ExceptionResponse(byteArrResponseFrame);
+                 
+         }else 
+         {
+
+
+             switch (byteFunctionCode)
+             {
+                 case ((byte)ModbusFunctions.READ_HOLDING_REGISTERS):/* ReadHoldingRegister */
+                     {
+                         return new ReadMultipleRegisterResponse(byteArrResponseFrame);                        
+                     }
+                 case ((byte)ModbusFunctions.WRITE_SINGLE_REGISTER):/* Write Single Register*/
+                     {
+                         return new WriteSingleRegisterResponse(byteArrResponseFrame);
+                     }
+                 case ((byte)ModbusFunctions.WRITE_MULTIPLE_REGISTERS):/* Write Multiple Register Response*/
+                     {
+                         return new WriteMultipleRegisterResponse(byteArrResponseFrame);
+                     }
+                 case ((byte)ModbusFunctions.ENCAPSULATED_INTERFACE):
+                     {
+                         return new ReadEncapsulatedInterfaceTransportResponse(byteArrResponseFrame);
+                     }
+                 case ((byte)ModbusFunctions.READ_FILE_RECORD):
+                     {
+                         return new ReadFileRecordResponse(byteArrResponseFrame);
+                     }
+                 default:
+                     {
+                         return new UserDefinedFunctionResponse(byteArrResponseFrame);
+                     }
+             }
+        }
+     }
+     else
+     {
+         objModbusResponse.SetState(enumResponseState.FAILED);
+     }
+     return objModbusResponse;
+  }
+        internal void SetFrame(byte[] byteArrResponseFrame)
+  {
+    this.byteArrResponseFrame=byteArrResponseFrame;
+
+     iDataLength= byteArrResponseFrame.Length-2;
+     byteArrFrameData=new byte[iDataLength];
+     System.Array.Copy (byteArrResponseFrame,2,byteArrFrameData,0,iDataLength );
+
+     objDataStream =new DataStream (byteArrFrameData) ;
+
+
+  }
+
+        internal byte GetDeviceAddress()
+  {
+        return byteArrResponseFrame[0];
+  }
+
+        internal byte GetFunction()
+  {
+      return byteArrResponseFrame[1];
+
+
+  }
+
+        public byte[] GetData()
+  {
+      return byteArrFrameData;
+  }
+
+        internal byte[] GetData(Int32 iOffset)
+  {
+
+            if (iOffset > iDataLength - 1)
+                throw new Exception("OutofBounds");
+
+      byte[] byteArrFrameData=new byte[iDataLength-iOffset];
+
+                System.Array.Copy(byteArrResponseFrame, iOffset, byteArrFrameData, 0, iDataLength - iOffset);
+
+      return byteArrFrameData;
+  }
+
+        internal void Reset()
+  {
+     byteArrResponseFrame=null ;
+     byteArrFrameData=null;
+     iDataLength=0 ;
+     objDataStream =null ;
+  }
+
+        internal bool HasException()
+  {
+        return false;
+  }
+
+        internal bool LogResponse()
+  {
+    return false;
+  }
+
+        public enumResponseState GetState()
+  {
+    return enumResponseStateValue ;
+  }
+
+        internal void SetState(enumResponseState enumResponseStateValue)
+  {
+    this.enumResponseStateValue=enumResponseStateValue ;
+  }
+
+  }
+
+}

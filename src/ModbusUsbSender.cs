@@ -1,0 +1,107 @@
+using System;
+using System.IO;
+using System.IO.Ports;
+using System.Collections.Concurrent;
+using com.dalrodor.util;
+using com.dalrodor.modbus.util;
+
+namespace com.dalrodor.modbus
+{
+	/// <summary>
+	/// Frames requests as fixed 65-byte HID reports; USB needs no transaction id, CRC or LRC, so
+	/// those return 0.
+	/// </summary>
+	class ModbusUsbSender : Sender
+	{
+		internal ModbusUsbSender(int iSenderId, BlockingCollection<ModbusRequestConnectionResponseInfo> objRequestBlockingCollection)
+			: base(iSenderId, objRequestBlockingCollection)
+		{
+
+		}
+
+		internal override ushort GetTransactionIdentifier()
+		{
+			return 0;
+		}
+
+		internal override int GetCrcModbus()
+		{
+			return 0;
+		}
+
+		internal override byte GetLrcModbus()
+		{
+			return 0;
+		}
+
+		internal override byte[] CreateBytes(ModbusRequestFrame objModbusRequestFrame)
+		{
+			byte[] modbusPDUFrame = objModbusRequestFrame.GetRequestFrame();
+			ByteUtility.ByteArrayToString(modbusPDUFrame);
+			byte[] byteArrData = null;
+
+			byteArrData = GetUsbRequest(modbusPDUFrame);
+			return byteArrData;
+		}
+
+		internal override void WriteData(System.IO.Stream objOutputStream, byte[] byteArrData)
+		{
+			objOutputStream.Write(byteArrData, 0, byteArrData.Length);
+		}
+
+		/// <summary>
+		/// Reads one 65-byte report; byte 1 is the command, and the payload from byte 2 on is
+		/// copied into a 64-byte buffer whose last two bytes stay zero.
+		/// </summary>
+		internal override byte[] ReadData(System.IO.Stream objOutputStream)
+		{
+			byte[] byteArrResponseFrame;
+			byteArrResponseFrame = new byte[65];
+			objOutputStream.Read(byteArrResponseFrame, 0, byteArrResponseFrame.Length);
+			byte bCommand = byteArrResponseFrame[1];
+
+			byte[] mbapPDUHeader = new byte[64];
+			Buffer.BlockCopy(byteArrResponseFrame, 2, mbapPDUHeader, 0, mbapPDUHeader.Length - 2);
+			return mbapPDUHeader;
+		}
+
+
+		/// <summary>
+		/// Byte 0 is the report id 0, byte 1 the command, then the frame; a frame longer than 63
+		/// bytes overruns the 65-byte array.
+		/// </summary>
+		internal byte[] GetUsbRequest(byte[] byteArrData)
+		{
+			byte[] byteArrRequest = new byte[65];
+			byteArrRequest[0] = (byte)0x00;
+			byteArrRequest[1] = GetUsbCommand(byteArrData);
+
+			for (int i = 0; i < byteArrData.Length; i++)
+			{
+				byteArrRequest[i + 2] = byteArrData[i];
+			}
+			return byteArrRequest;
+		}
+		/// <summary>
+		/// Command grows with frame length in 64-byte steps: 10 bytes gives 0x81, 100 gives 0x82,
+		/// 200 gives 0x84; lengths over 255 fall back to 0x81.
+		/// </summary>
+		internal byte GetUsbCommand(byte[] byteArrData)
+		{
+			byte bCommand = (byte)0x81;
+			if ((byteArrData.Length > 63) && (byteArrData.Length <= 127))
+			{
+				bCommand = (byte)0x82;
+			}
+			else if ((byteArrData.Length > 127) && (byteArrData.Length <= 191))
+			{
+				bCommand = (byte)0x83;
+			}
+			else if ((byteArrData.Length > 191) && (byteArrData.Length <= 255))
+			{
+				bCommand = (byte)0x84;
+			}
+			return bCommand;
+		}
+	}
+}
