@@ -46,23 +46,23 @@ namespace com.dalrodor.modbus
 
              switch (byteFunctionCode)
              {
-                 case ((byte)ModbusFunctions.READ_HOLDING_REGISTERS):/* ReadHoldingRegister */
+                 case ((byte)ModbusConstants.FunctionCode.ReadMultipleRegister):/* ReadHoldingRegister */
                      {
                          return new ReadMultipleRegisterResponse(byteArrResponseFrame);                        
                      }
-                 case ((byte)ModbusFunctions.WRITE_SINGLE_REGISTER):/* Write Single Register*/
+                 case ((byte)ModbusConstants.FunctionCode.WriteSingleRegister):/* Write Single Register*/
                      {
                          return new WriteSingleRegisterResponse(byteArrResponseFrame);
                      }
-                 case ((byte)ModbusFunctions.WRITE_MULTIPLE_REGISTERS):/* Write Multiple Register Response*/
+                 case ((byte)ModbusConstants.FunctionCode.WriteMultipleRegister):/* Write Multiple Register Response*/
                      {
                          return new WriteMultipleRegisterResponse(byteArrResponseFrame);
                      }
-                 case ((byte)ModbusFunctions.ENCAPSULATED_INTERFACE):
+                 case ((byte)ModbusConstants.FunctionCode.ReadEncapsulatedInterfaceTransport):
                      {
                          return new ReadEncapsulatedInterfaceTransportResponse(byteArrResponseFrame);
                      }
-                 case ((byte)ModbusFunctions.READ_FILE_RECORD):
+                 case ((byte)ModbusConstants.FunctionCode.ReadFileRecord):
                      {
                          return new ReadFileRecordResponse(byteArrResponseFrame);
                      }

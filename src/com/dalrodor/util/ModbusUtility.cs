@@ -577,7 +577,7 @@ namespace com.dalrodor.util
         public static byte CalculateLrc(byte[] data)
         {
             // hexData is built but never read afterwards.
-            string hexData = HexEncoding.ToString(data);
+            string hexData = ByteUtility.ByteArrayToString(data);
             byte check = 0;
             foreach (byte by in data)
             {
