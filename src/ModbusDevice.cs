@@ -263,11 +263,8 @@ namespace com.dalrodor.modbus
             objModbusRequestFrame.SetDeviceAddress(byteDeviceAddress);
             objModbusRequestFrame.SetFunctionCode(byteFunctionCode);
 
-            // With null or empty data the frame keeps the data of the previous request.
-            if (byteArrRegisterValues != null && byteArrRegisterValues.Length > 0)
-            {
-                objModbusRequestFrame.SetData(byteArrRegisterValues);
-            }
+            // With null or empty data the frame holds the function code alone.
+            objModbusRequestFrame.SetData(byteArrRegisterValues);
 
             objConnectionInfo.SetState(enumState.BUSY);
             ModbusFutureResponse futureFame = ModbusTransportService.Submit(objModbusRequestFrame, objConnectionInfo);

@@ -65,9 +65,9 @@ namespace com.dalrodor.modbus
             lock (this)
             {
                 GeneralUtility.TraceService("Aq_ModbusFutureResponse.txt", "WAITING FUTURE RESPONSE 2 : " + this.GetHashCode());
-                // There is no completion check before waiting. If the pulse happened before this
-                // call, the wait blocks until a later pulse arrives.
-                System.Threading.Monitor.Wait(this);
+                // Waits only while the reply is not there yet.
+                if (!bCompleted)
+                    System.Threading.Monitor.Wait(this);
                 GeneralUtility.TraceService("Aq_ModbusFutureResponse.txt", "WAITING FUTURE RESPONSE 3 : " + this.GetHashCode());
                 return objModbusResponse;
             }
@@ -81,7 +81,8 @@ namespace com.dalrodor.modbus
                 GeneralUtility.TraceService("Aq_ModbusFutureResponse.txt", "WAITING FUTURE RESPONSE 2 : " + this.GetHashCode());
                 // lTimeOut is in milliseconds. When it expires, this returns whatever is set,
                 // possibly null, without throwing.
-                System.Threading.Monitor.Wait(this, lTimeOut);
+                if (!bCompleted)
+                    System.Threading.Monitor.Wait(this, lTimeOut);
                 GeneralUtility.TraceService("Aq_ModbusFutureResponse.txt", "WAITING FUTURE RESPONSE 3 : " + this.GetHashCode());
                 return objModbusResponse;
             }

@@ -32,13 +32,11 @@ namespace com.dalrodor.modbus
              byte byteFunctionCode = byteArrResponseFrame[1] ;
                GeneralUtility.TraceService("Aq_ModbusResponse.txt", "byteFunctionCode : " + byteFunctionCode.ToString());
              GeneralUtility.TraceService("Aq_ModbusResponse.txt", "byteAray wihtout mbap : " + ByteUtility.ByteArrayToString(byteArrResponseFrame));
-            objModbusResponse.SetState(enumResponseState.SUCCESSFULL);
-              GeneralUtility.TraceService("Aq_ModbusResponse.txt", "State : " + objModbusResponse.GetState().ToString());
 
 
          if ((byteFunctionCode & 0x80) != 0)
          {
-             return new ExceptionResponse(byteArrResponseFrame);
+             objModbusResponse = new ExceptionResponse(byteArrResponseFrame);
                  
          }else 
          {
@@ -48,30 +46,38 @@ namespace com.dalrodor.modbus
              {
                  case ((byte)ModbusConstants.FunctionCode.ReadMultipleRegister):/* ReadHoldingRegister */
                      {
-                         return new ReadMultipleRegisterResponse(byteArrResponseFrame);                        
+                         objModbusResponse = new ReadMultipleRegisterResponse(byteArrResponseFrame);
+                         break;
                      }
                  case ((byte)ModbusConstants.FunctionCode.WriteSingleRegister):/* Write Single Register*/
                      {
-                         return new WriteSingleRegisterResponse(byteArrResponseFrame);
+                         objModbusResponse = new WriteSingleRegisterResponse(byteArrResponseFrame);
+                         break;
                      }
                  case ((byte)ModbusConstants.FunctionCode.WriteMultipleRegister):/* Write Multiple Register Response*/
                      {
-                         return new WriteMultipleRegisterResponse(byteArrResponseFrame);
+                         objModbusResponse = new WriteMultipleRegisterResponse(byteArrResponseFrame);
+                         break;
                      }
                  case ((byte)ModbusConstants.FunctionCode.ReadEncapsulatedInterfaceTransport):
                      {
-                         return new ReadEncapsulatedInterfaceTransportResponse(byteArrResponseFrame);
+                         objModbusResponse = new ReadEncapsulatedInterfaceTransportResponse(byteArrResponseFrame);
+                         break;
                      }
                  case ((byte)ModbusConstants.FunctionCode.ReadFileRecord):
                      {
-                         return new ReadFileRecordResponse(byteArrResponseFrame);
+                         objModbusResponse = new ReadFileRecordResponse(byteArrResponseFrame);
+                         break;
                      }
                  default:
                      {
-                         return new UserDefinedFunctionResponse(byteArrResponseFrame);
+                         objModbusResponse = new UserDefinedFunctionResponse(byteArrResponseFrame);
+                         break;
                      }
              }
         }
+            objModbusResponse.SetState(enumResponseState.SUCCESSFULL);
+              GeneralUtility.TraceService("Aq_ModbusResponse.txt", "State : " + objModbusResponse.GetState().ToString());
      }
      else
      {

@@ -49,11 +49,11 @@ namespace com.dalrodor.modbus
         /// <returns></returns>
         public static ModbusTransportService GetInstance(String strCommunicationType, int iNoOfSender, int iCharDelay, int iLineDelay)
         {
-            // Only adds senders up to iNoOfSender; existing senders are kept, so the communication
-            // type and delays of later calls apply to new senders only.
-            if (objModbusTransportService.objListSender.Count < iNoOfSender)
+            // Only adds senders up to iNoOfSender, in the slots after slot 0; existing senders are
+            // kept, so the communication type and delays of later calls apply to new senders only.
+            if (objModbusTransportService.objListSender.Count <= iNoOfSender)
             {
-                for (int i = objModbusTransportService.objListSender.Count; i < iNoOfSender; i++)
+                for (int i = objModbusTransportService.objListSender.Count; i <= iNoOfSender; i++)
                 {
                     Sender objSender = Sender.CreateSender(i, strCommunicationType, objModbusTransportService.objRequestBlockingCollection, iCharDelay, iLineDelay);
                     objModbusTransportService.objListSender.Add(objSender);

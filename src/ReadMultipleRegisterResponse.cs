@@ -49,6 +49,8 @@ namespace com.dalrodor.modbus
 
             // Two bytes per register: a byte count of 6 gives 3 register values.
             iArrRegisterValue = new int[iByteCount / 2];
+            // The registers start after the count byte.
+            objDataStream.Position = 1;
             for (int i = 0; i < iArrRegisterValue.Length; i++)
             {
                 iArrRegisterValue[i] = objDataStream.ReadShort();

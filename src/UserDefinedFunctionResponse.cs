@@ -24,6 +24,8 @@ namespace com.dalrodor.modbus
             // Odd byte counts drop the last byte from the register values, for example 5 bytes
             // give 2 registers.
             iArrRegisterValue = new int[iByteCount / 2];
+            // The registers start after the count byte.
+            objDataStream.Position = 1;
             for (int i = 0; i < iArrRegisterValue.Length; i++)
             {
                 iArrRegisterValue[i] = objDataStream.ReadShort();

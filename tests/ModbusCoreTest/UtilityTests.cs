@@ -25,6 +25,8 @@ namespace ModbusCoreTest
 
             Assert.Equal(new ushort[] { 2, 3456 }, ModbusUtility.GetFileNoAndOffset(23456));
             Assert.Equal(new ushort[] { 0, 9999 }, ModbusUtility.GetFileNoAndOffset(9999));
+            Assert.Equal(new ushort[] { 6, 0 }, ModbusUtility.GetFileNoAndOffset(60000));
+            Assert.Equal(new ushort[] { 6, 5535 }, ModbusUtility.GetFileNoAndOffset(65535));
             Assert.Equal(2, ModbusUtility.GetFileNumber(23456));
             Assert.Equal(3456, ModbusUtility.GetRecordNumber(23456));
         }

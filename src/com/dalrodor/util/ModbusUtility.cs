@@ -610,8 +610,8 @@ namespace com.dalrodor.util
             ushort usUpperBoundary = 9999;
 
             int iFileCount = 0;
-            // Walks window by window until the address falls inside. 65535 is never reached
-            // because the window after 60000-69999 overflows.
+            // Walks window by window until the address falls inside; the last window, from 60000,
+            // ends at 65535.
             while (true)
             {
 
@@ -625,10 +625,9 @@ namespace com.dalrodor.util
                     int iLowerBaseIncreased = Convert.ToInt32(usUpperBoundary) + Convert.ToInt32(usCounter);
                     usLowerBoundary = Convert.ToUInt16(iLowerBaseIncreased);
 
-                    // Convert.ToUInt16 throws OverflowException once the upper bound would pass
-                    // 65535, which happens for addresses of 60000 and above.
+                    // The upper bound stops at 65535, the last address.
                     int iFileCountIncreased = Convert.ToInt32(usUpperBoundary) + Convert.ToInt32(iBlockAddress);
-                    usUpperBoundary = Convert.ToUInt16(iFileCountIncreased);
+                    usUpperBoundary = Convert.ToUInt16(Math.Min(iFileCountIncreased, UInt16.MaxValue));
 
                     iFileCount = iFileCount + 1;
                 }
