@@ -10,8 +10,8 @@ using com.dalrodor.util;
 namespace com.dalrodor.modbus
 {
     /// <summary>
-    /// Frames RTU requests by appending a CRC16 and remembers that CRC so the reply can be checked
-    /// against it.
+    /// Frames RTU requests by appending a CRC16 and remembers that CRC; a reply is checked against
+    /// its own CRC.
     /// </summary>
     internal class ModbusRtuSender : Sender
     {
@@ -60,34 +60,34 @@ namespace com.dalrodor.modbus
 
 
         /// <summary>
-        /// Reads a 6-byte header and takes a payload length from bytes 5 and 6 of it; reading at
-        /// index 5 needs two bytes, so ToUInt16 throws on this 6-byte array.
+        /// An RTU frame has no length field: it ends where the line falls silent, so this reads
+        /// until a read times out (the port's ReadTimeout) and returns what came, or null.
         /// </summary>
         internal override Byte[] ReadData(Stream objOutputStream)
         {
-            Byte[] byteArrMbapHeader = new byte[6];
-            objOutputStream.Read(byteArrMbapHeader, 0, byteArrMbapHeader.Length);
-
-            UInt16 usLength = BitConverter.ToUInt16(byteArrMbapHeader, 5);
-            byte[] byteArrPayload = new byte[usLength];
-            objOutputStream.Read(byteArrPayload, 0, byteArrPayload.Length);
-
-            Byte[] byteArrReceivedData = ByteUtility.Combine(byteArrMbapHeader, byteArrPayload);
-
-            return byteArrReceivedData;
+            MemoryStream objReceivedStream = new MemoryStream();
+            Byte[] byteArrBuffer = new byte[256];
+            try
+            {
+                int iRead;
+                while ((iRead = objOutputStream.Read(byteArrBuffer, 0, byteArrBuffer.Length)) > 0)
+                    objReceivedStream.Write(byteArrBuffer, 0, iRead);
+            }
+            catch (TimeoutException)
+            {
+            }
+            return objReceivedStream.Length > 0 ? objReceivedStream.ToArray() : null;
         }
         /// <summary>
-        /// Keeps the CRC value of the last request built; UpdateFutureResponse later compares the
-        /// reply against it, so building another request in between would change the expected
-        /// value.
+        /// Keeps the CRC value of the last request built.
         /// </summary>
         internal byte[] GetRtuRequest(byte[] byteArrData)
         {
             int iCrc = ModbusUtility.GetCrc16(byteArrData);
-            // GetBytes on an int gives four bytes, so all four are appended to the frame, not two.
-            byte[] byteArrCrc = BitConverter.GetBytes(iCrc);
+            // The two CRC bytes, the high byte of GetCrc16's value first.
+            byte[] byteArrCrc = BitConverter.GetBytes((UInt16)iCrc);
             iCrcModbus = iCrc;
-            if (!ModbusUtility.bBigEndian)
+            if (ModbusUtility.bBigEndian)
                 byteArrCrc = ByteUtility.ReverseBytes(byteArrCrc);
             byte[] byteArrRtuFrame= ByteUtility.Combine(byteArrData, byteArrCrc);
             return byteArrRtuFrame;

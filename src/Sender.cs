@@ -243,12 +243,11 @@ namespace com.dalrodor.modbus
                         }
                         else if (strCommunicationType.Equals("RTU"))
                         {
-                            // Compares the CRC computed for the request just sent against the last
-                            // two reply bytes, with the same byte order used when the request was
-                            // framed.
-                            int iCrc = GetCrcModbus();
-                            byte[] byteArrCrc = BitConverter.GetBytes(iCrc);
-                            if (!ModbusUtility.bBigEndian)
+                            // Computes the CRC over the reply bytes before the last two and compares
+                            // it with them, in the byte order used when the request was framed.
+                            int iCrc = ModbusUtility.GetCrc16(ByteUtility.GetTruncatedBytes(byteArrReceivedData, byteArrReceivedData.Length - 2));
+                            byte[] byteArrCrc = BitConverter.GetBytes((UInt16)iCrc);
+                            if (ModbusUtility.bBigEndian)
                                 byteArrCrc = ByteUtility.ReverseBytes(byteArrCrc);
                             byte[] byteArrReceivedCrc = new byte[2];
                             byteArrReceivedCrc[0] = byteArrReceivedData[byteArrReceivedData.Length - 2];

@@ -1,11 +1,13 @@
 using System;
 using com.dalrodor.modbus;
+using com.dalrodor.util;
 using Xunit;
 
 namespace ModbusCoreTest
 {
     /// <summary>
-    /// Jobs 1 to 4: write registers, read them back and write one register over each link.
+    /// Jobs 1 to 4: write registers, read them back and write one register over each link, and the
+    /// reply checks that each link rests on.
     /// </summary>
     public class LinkTests
     {
@@ -39,9 +41,50 @@ namespace ModbusCoreTest
         }
 
         [Fact]
+        public void Job2_ModbusRtu()
+        {
+            WriteReadAndWriteOne(new DeviceLink("RTU"));
+        }
+
+        [Fact]
+        public void Job3_ModbusAsciiWithCharAndLineDelays()
+        {
+            WriteReadAndWriteOne(new DeviceLink("ASCII", true, 2, 20));
+        }
+
+        [Fact]
         public void Job4_UsbHid()
         {
             WriteReadAndWriteOne(new DeviceLink("USB"));
+        }
+
+        /// <summary>
+        /// A reply to "read register 0" on a link that answers with the given bytes; on TCP they
+        /// follow the request's transaction id, or another one whose second byte 0x83 the library
+        /// then decodes, header and all, as an exception reply.
+        /// </summary>
+        [Theory]
+        [InlineData("TCPIP", false, "000000050103020007", enumResponseState.SUCCESSFULL)]
+        [InlineData("TCPIP", true, "000000050103020007", enumResponseState.FAILED)]
+        [InlineData("RTU", false, "0103020007F986", enumResponseState.SUCCESSFULL)]
+        [InlineData("RTU", false, "0103020007F987", enumResponseState.FAILED)]
+        [InlineData("ASCII", false, ":0103020007F3\r\n", enumResponseState.SUCCESSFULL)]
+        [InlineData("ASCII", false, ":0103020007F4\r\n", enumResponseState.FAILED)]
+        public void RepliesAreCheckedByTransactionIdCrcOrLrc(string strCommunicationType, bool bOtherTransactionId, string strReply, enumResponseState enumExpected)
+        {
+            byte[] byteArrReply = strReply.StartsWith(":") ? System.Text.Encoding.ASCII.GetBytes(strReply) : ByteUtility.GetByteArrayFromHexString(strReply);
+            ScriptedLink objLink = new ScriptedLink(strCommunicationType, byteArrRequest => strCommunicationType != "TCPIP" ? byteArrReply
+                : ByteUtility.Combine(bOtherTransactionId ? new byte[] { (byte)~byteArrRequest[0], 0x83 } : ByteUtility.GetTruncatedBytes(byteArrRequest, 2), byteArrReply));
+            ModbusTransportService objModbusTransportService = ModbusTransportService.GetInstance(strCommunicationType, 0, 0);
+            try
+            {
+                ModbusFutureResponse objModbusFutureResponse = new ModbusDevice(1, objLink).ReadMultipleRegister(0, 1);
+                Assert.Equal(enumExpected, DeviceLink.FutureState(objModbusFutureResponse));
+            }
+            finally
+            {
+                objModbusTransportService.FlushInstance();
+            }
         }
     }
 }
