@@ -78,12 +78,14 @@ namespace ModbusCoreTest
         }
 
         /// <summary>
-        /// The future's state once its reply has come: the sender sets it just after the reply.
+        /// The future's end state, SUCCESSFULL or FAILED, once its reply has come: the sender sets
+        /// it just after the reply.
         /// </summary>
         internal static enumResponseState FutureState(ModbusFutureResponse objModbusFutureResponse)
         {
             Assert.NotNull(objModbusFutureResponse.GetModbusResponseWithTimeout(10000));
-            SpinWait.SpinUntil(() => objModbusFutureResponse.GetState() != enumResponseState.OPEN, 5000);
+            SpinWait.SpinUntil(() => objModbusFutureResponse.GetState() == enumResponseState.SUCCESSFULL
+                || objModbusFutureResponse.GetState() == enumResponseState.FAILED, 5000);
             return objModbusFutureResponse.GetState();
         }
     }
