@@ -49,8 +49,7 @@ namespace com.dalrodor.modbus
 
         public float ReadFloat(byte[] byteArrFloat)
         {
-            double convertedDouble = BitConverter.ToDouble(byteArrFloat, 0);
-            float convertedFloat = (float)convertedDouble;
+            float convertedFloat = BitConverter.ToSingle(byteArrFloat, 0);
             return convertedFloat;
         }
 

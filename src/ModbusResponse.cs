@@ -25,7 +25,7 @@ namespace com.dalrodor.modbus
      {
          ModbusResponse objModbusResponse  = new ModbusResponse();
 
-         if (byteArrResponseFrame != null && byteArrResponseFrame.Length > 0)
+         if (byteArrResponseFrame != null && byteArrResponseFrame.Length > 1)
          {
              GeneralUtility.TraceService("Aq_ModbusResponse.txt", " modbusresponse getinstance " );
              GeneralUtility.TraceService("Aq_ModbusResponse.txt", " bytearrleng " + byteArrResponseFrame.Length.ToString());
@@ -123,7 +123,7 @@ namespace com.dalrodor.modbus
 
       byte[] byteArrFrameData=new byte[iDataLength-iOffset];
 
-                System.Array.Copy(byteArrResponseFrame, iOffset, byteArrFrameData, 0, iDataLength - iOffset);
+                System.Array.Copy(byteArrResponseFrame, 2 + iOffset, byteArrFrameData, 0, iDataLength - iOffset);
 
       return byteArrFrameData;
   }

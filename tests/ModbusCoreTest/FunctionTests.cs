@@ -101,6 +101,16 @@ namespace ModbusCoreTest
         }
 
         [Fact]
+        public void ReplyDataFromAnOffsetAndAFloatInTwoRegisters()
+        {
+            // A user-defined reply: count 4, then 1.5 as a single-precision value in two registers.
+            byte[] byteArrFloat = BitConverter.GetBytes(1.5f);
+            UserDefinedFunctionResponse objResponse = new UserDefinedFunctionResponse(new byte[] { 1, 0x41, 4 }.Concat(byteArrFloat).ToArray());
+            Assert.Equal(byteArrFloat, objResponse.GetData(1));
+            Assert.Equal(1.5f, new DataStream(byteArrFloat).ReadFloat(objResponse.GetData(1)));
+        }
+
+        [Fact]
         public void Job8_ExceptionReply()
         {
             using (DeviceLink objLink = new DeviceLink("TCPIP"))
