@@ -37,17 +37,17 @@ namespace com.dalrodor.modbus
         }
 
         /// <summary>
-        /// Reads the 6-byte MBAP header, then as many bytes as its length field says. A single Read
-        /// call may return fewer bytes than asked, in which case the remaining buffer stays zero.
+        /// Reads the 6-byte MBAP header, then as many bytes as its length field says, each in as
+        /// many Read calls as it takes; a reply that ends or fails before that gives null.
         /// </summary>
         internal override Byte[] ReadData(Stream objOutputStream)
         {
             Byte[] byteArrMbapHeader = new byte[6];
             try
             {
-                int iRead = objOutputStream.Read(byteArrMbapHeader, 0, byteArrMbapHeader.Length);
+                int iRead = ReadFully(objOutputStream, byteArrMbapHeader);
                 GeneralUtility.TraceService("Aq_ModbusTcpIpSender.txt", "MBAP READ LENGTH : " + iRead);
-                if(iRead <= 0)
+                if(iRead < byteArrMbapHeader.Length)
                 return null;
             }
             catch (Exception objException)
@@ -70,16 +70,29 @@ namespace com.dalrodor.modbus
             Byte[] byteArrPayload = new byte[usMessageLength];
             try
             {
-                int iPayoadLength = objOutputStream.Read(byteArrPayload, 0, byteArrPayload.Length);
+                int iPayoadLength = ReadFully(objOutputStream, byteArrPayload);
                 GeneralUtility.TraceService("Aq_ModbusTcpIpSender.txt", " READ BYTE ARRAY : " + ByteUtility.ByteArrayToString(byteArrPayload));
-
+                if (iPayoadLength < byteArrPayload.Length)
+                    return null;
             }
             catch (Exception objException)
             {
                 GeneralUtility.TraceService("Aq_ModbusTcpIpSender.txt", "Exception in ReadData 2 : " + objException.ToString());
+                return null;
             }
             Byte[] byteArrReceivedData = ByteUtility.Combine(byteArrMbapHeader, byteArrPayload);
             return byteArrReceivedData;
+        }
+
+        /// <summary>
+        /// Reads until the buffer is full or the stream ends, and returns the count read.
+        /// </summary>
+        private static int ReadFully(Stream objInputStream, Byte[] byteArrBuffer)
+        {
+            int iRead = 0, iCount;
+            while (iRead < byteArrBuffer.Length && (iCount = objInputStream.Read(byteArrBuffer, iRead, byteArrBuffer.Length - iRead)) > 0)
+                iRead += iCount;
+            return iRead;
         }
 
 
@@ -96,6 +109,7 @@ namespace com.dalrodor.modbus
         /// check.
         /// </summary>
         static UInt16 usTransactionIdentifier = 0;
+        static readonly object objTransactionLock = new object();
         UInt16 usThisTransactionIdentifier = 0;
         internal override int GetCrcModbus()
         {
@@ -110,9 +124,8 @@ namespace com.dalrodor.modbus
         internal byte[] GetTcpIpRequest(byte[] byteArrData)
         {
             UInt16 usTransactionIdentifierValue = 0;
-            // Locking on this only excludes this instance, while the counter it guards is shared
-            // by every instance.
-            lock (this)
+            // The lock is static like the counter it guards, so it excludes every instance.
+            lock (objTransactionLock)
             {
                 // Wraps from 65535 back to 0 through the UInt16 cast.
                 usTransactionIdentifier = (UInt16)(usTransactionIdentifier + 1);

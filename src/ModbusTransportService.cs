@@ -65,7 +65,9 @@ namespace com.dalrodor.modbus
 
         public static ModbusTransportService GetInstance(String strCommunicationType, int iCharDelay, int iLineDelay)
         {
-            // Replaces slot 0 on every call without stopping the sender already there.
+            // Replaces slot 0 on every call, and stops the sender that was there.
+            if (objModbusTransportService.objListSender[0] != null)
+                objModbusTransportService.objListSender[0].ShutdownThread();
             Sender objSender = Sender.CreateSender(0, strCommunicationType, objModbusTransportService.objRequestBlockingCollection, iCharDelay, iLineDelay);
             objModbusTransportService.objListSender[0] = objSender;
             objModbusTransportService.objListSender[0].StartThread();
@@ -73,7 +75,8 @@ namespace com.dalrodor.modbus
         }
 
         /// <summary>
-        /// To shut down thread
+        /// To shut down thread; the list goes back to the empty slot 0, so GetInstance starts
+        /// senders again.
         /// </summary>
         public void FlushInstance()
         {
@@ -85,6 +88,8 @@ namespace com.dalrodor.modbus
                     objSender.ShutdownThread();
                 }
             }
+            objListSender.Clear();
+            objListSender.Add(null);
         }
     }
 }

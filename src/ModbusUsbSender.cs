@@ -8,8 +8,8 @@ using com.dalrodor.modbus.util;
 namespace com.dalrodor.modbus
 {
 	/// <summary>
-	/// Frames requests as fixed 65-byte HID reports; USB needs no transaction id, CRC or LRC, so
-	/// those return 0.
+	/// Frames requests as HID reports, the report id and then 64 bytes for each report that the
+	/// command counts; USB needs no transaction id, CRC or LRC, so those return 0.
 	/// </summary>
 	class ModbusUsbSender : Sender
 	{
@@ -67,12 +67,12 @@ namespace com.dalrodor.modbus
 
 
 		/// <summary>
-		/// Byte 0 is the report id 0, byte 1 the command, then the frame; a frame longer than 63
-		/// bytes overruns the 65-byte array.
+		/// Byte 0 is the report id 0, byte 1 the command, then the frame; the command's count of
+		/// 64-byte reports sizes the request: 65 bytes for a frame of up to 63, 129 up to 127.
 		/// </summary>
 		internal byte[] GetUsbRequest(byte[] byteArrData)
 		{
-			byte[] byteArrRequest = new byte[65];
+			byte[] byteArrRequest = new byte[1 + 64 * (GetUsbCommand(byteArrData) - 0x80)];
 			byteArrRequest[0] = (byte)0x00;
 			byteArrRequest[1] = GetUsbCommand(byteArrData);
 

@@ -104,17 +104,17 @@ namespace com.dalrodor.modbus
                     byte[] byteArrReceivedData = null;
                     if (objConnectionInfo != null)
                         byteArrReceivedData = SendData(objModbusFutureResponse, objConnectionInfo, byteArrData);
-                    // The connection is set FREE before the response is published, so another
-                    // request may pick it up while this one is still being finished.
-                    objConnectionInfo.SetState(enumState.FREE);
+                    // The connection is set FREE once, before the response is published, so the
+                    // caller's next request may take it as soon as the reply is there.
+                    if (objConnectionInfo != null)
+                        objConnectionInfo.SetState(enumState.FREE);
                     UpdateFutureResponse(objModbusFutureResponse, byteArrReceivedData);
 
                     if (byteArrReceivedData != null)
                         GeneralUtility.TraceService("Aq_Sender.txt", " Data Read :::  byte array : " + ByteUtility.ByteArrayToString(byteArrReceivedData));
 
-                    GeneralUtility.TraceService("Aq_Sender.txt", " CONNECTION STATE : " + objConnectionInfo.GetState());
-                    objConnectionInfo.SetState(enumState.FREE);
-                    GeneralUtility.TraceService("Aq_Sender.txt", " CONNECTION STATE : " + objConnectionInfo.GetState());
+                    if (objConnectionInfo != null)
+                        GeneralUtility.TraceService("Aq_Sender.txt", " CONNECTION STATE : " + objConnectionInfo.GetState());
 
                 }
                 
@@ -193,7 +193,8 @@ namespace com.dalrodor.modbus
 
         /// <summary>
         /// Decides SUCCESSFULL or FAILED from the reply and always attaches a ModbusResponse, even
-        /// for a null or empty reply, so the caller always gets a response object.
+        /// for a null or empty reply or one whose check or decoding throws, so the caller always
+        /// gets a response object.
         /// </summary>
         internal void UpdateFutureResponse(ModbusFutureResponse objModbusFutureResponse, byte[] byteArrReceivedData)
         {
@@ -322,6 +323,10 @@ namespace com.dalrodor.modbus
             catch (Exception objException)
             {
                 GeneralUtility.TraceService("Aq_Sender.txt", "Exception update future : " + objException.ToString());
+                // A reply that could not be checked or decoded ends the request FAILED.
+                if (objModbusFutureResponse.GetModbusResponse() == null)
+                    objModbusFutureResponse.SetModbusResponse(ModbusResponse.GetInsance(null));
+                objModbusFutureResponse.SetState(enumResponseState.FAILED);
             }
         }
 

@@ -116,16 +116,21 @@ namespace ModbusDeviceStandIn
         }
 
         /// <summary>
-        /// One 65-byte report: byte 0 the report id 0, byte 1 the command, then the frame, padded
-        /// with zeros (the answer reads only the fields its function needs).
+        /// One request: byte 0 the report id 0, byte 1 the command, then the frame, padded with
+        /// zeros (the answer reads only the fields its function needs); commands 0x82 to 0x84 say
+        /// that 64 to 192 more bytes follow the first 65.
         /// </summary>
         private bool ServeReport(Stream objStream)
         {
             byte[] byteArrReport = ReadExactly(objStream, 65);
             if (byteArrReport == null)
                 return false;
-            byte[] byteArrFrame = new byte[63];
+            byte[] byteArrMore = ReadExactly(objStream, byteArrReport[1] > 0x81 && byteArrReport[1] <= 0x84 ? 64 * (byteArrReport[1] - 0x81) : 0);
+            if (byteArrMore == null)
+                return false;
+            byte[] byteArrFrame = new byte[63 + byteArrMore.Length];
             Array.Copy(byteArrReport, 2, byteArrFrame, 0, 63);
+            byteArrMore.CopyTo(byteArrFrame, 63);
             byte[] byteArrReply = Answer(byteArrFrame);
             byte[] byteArrReplyReport = new byte[65];
             byteArrReplyReport[1] = 0x81;

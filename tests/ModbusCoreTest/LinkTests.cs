@@ -1,4 +1,8 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using com.dalrodor.modbus;
 using com.dalrodor.util;
 using Xunit;
@@ -40,6 +44,53 @@ namespace ModbusCoreTest
             WriteReadAndWriteOne(new DeviceLink("TCPIP"));
         }
 
+        /// <summary>
+        /// A Modbus TCP reply that comes in pieces is read whole; one that stops after its header
+        /// ends FAILED.
+        /// </summary>
+        [Fact]
+        public void TcpRepliesInPiecesAreReadWholeAndOneCutShortFails()
+        {
+            TcpListener objListener = new TcpListener(IPAddress.Loopback, 0);
+            objListener.Start();
+            Task.Run(() =>
+            {
+                using (TcpClient objTcpClient = objListener.AcceptTcpClient())
+                {
+                    NetworkStream objStream = objTcpClient.GetStream();
+                    byte[] byteArrRequest = new byte[12];
+                    // Register 0 holds 7; the first reply comes in three pieces, the second stops
+                    // after its header.
+                    foreach (int[] iArrPieceEnds in new[] { new[] { 4, 7, 11 }, new[] { 6 } })
+                    {
+                        for (int iRead = 0; iRead < byteArrRequest.Length; )
+                            iRead += objStream.Read(byteArrRequest, iRead, byteArrRequest.Length - iRead);
+                        byte[] byteArrReply = { byteArrRequest[0], byteArrRequest[1], 0, 0, 0, 5, 1, 3, 2, 0, 7 };
+                        int iFrom = 0;
+                        foreach (int iTo in iArrPieceEnds)
+                        {
+                            Thread.Sleep(100);
+                            objStream.Write(byteArrReply, iFrom, iTo - iFrom);
+                            iFrom = iTo;
+                        }
+                    }
+                    Thread.Sleep(1000);
+                }
+            });
+            ModbusTransportService objModbusTransportService = ModbusTransportService.GetInstance("TCPIP", 0, 0);
+            try
+            {
+                ModbusDevice objModbusDevice = new ModbusDevice(1, ConnectionInfo.GetInstance("TCPIP", "127.0.0.1", ((IPEndPoint)objListener.LocalEndpoint).Port, 1, 500, true));
+                Assert.Equal(new[] { 7 }, DeviceLink.Reply<ReadMultipleRegisterResponse>(objModbusDevice.ReadMultipleRegister(0, 1)).GetRegisterValues());
+                Assert.Equal(enumResponseState.FAILED, DeviceLink.FutureState(objModbusDevice.ReadMultipleRegister(0, 1)));
+            }
+            finally
+            {
+                objModbusTransportService.FlushInstance();
+                objListener.Stop();
+            }
+        }
+
         [Fact]
         public void Job2_ModbusRtu()
         {
@@ -56,6 +107,14 @@ namespace ModbusCoreTest
         public void Job4_UsbHid()
         {
             WriteReadAndWriteOne(new DeviceLink("USB"));
+            using (DeviceLink objLink = new DeviceLink("USB"))
+            {
+                // Writing 30 registers makes a 67-byte frame, sent as two reports.
+                byte[] byteArrValues = new byte[60];
+                byteArrValues[58] = 0x07;
+                DeviceLink.Reply<WriteMultipleRegisterResponse>(objLink.objModbusDevice.WriteMultipleRegister(0, 30, byteArrValues));
+                Assert.Equal(new[] { 0, 7 }, DeviceLink.Reply<ReadMultipleRegisterResponse>(objLink.objModbusDevice.ReadMultipleRegister(28, 2)).GetRegisterValues());
+            }
         }
 
         /// <summary>
@@ -68,6 +127,7 @@ namespace ModbusCoreTest
         [InlineData("TCPIP", true, "000000050103020007", enumResponseState.FAILED)]
         [InlineData("RTU", false, "0103020007F986", enumResponseState.SUCCESSFULL)]
         [InlineData("RTU", false, "0103020007F987", enumResponseState.FAILED)]
+        [InlineData("RTU", false, "01", enumResponseState.FAILED)]
         [InlineData("ASCII", false, ":0103020007F3\r\n", enumResponseState.SUCCESSFULL)]
         [InlineData("ASCII", false, ":0103020007F4\r\n", enumResponseState.FAILED)]
         public void RepliesAreCheckedByTransactionIdCrcOrLrc(string strCommunicationType, bool bOtherTransactionId, string strReply, enumResponseState enumExpected)

@@ -23,8 +23,11 @@ namespace ModbusCoreTest
                 ModbusTransportService objModbusTransportService = ModbusTransportService.GetInstance("TCPIP", 1, 0, 0);
                 DeviceLink.Reply<ReadMultipleRegisterResponse>(objLink.objModbusDevice.ReadMultipleRegister(0, 1));
 
-                // With two senders, a device that never answers holds up one of them only.
+                // With two senders, a device that never answers holds up one of them only. The
+                // single-sender GetInstance, called twice, leaves one sender in slot 0.
                 ModbusTransportService.GetInstance("TCPIP", 2, 0, 0);
+                objLink.StartService();
+                objLink.StartService();
                 ConnectionInfo objSilentLink = ConnectionInfo.GetInstance("TCPIP", "127.0.0.1", ((IPEndPoint)objSilentListener.LocalEndpoint).Port, 1, 3000, true);
                 ModbusFutureResponse objUnanswered = new ModbusDevice(1, objSilentLink).ReadMultipleRegister(0, 1);
                 ModbusFutureResponse objAnswered = objLink.objModbusDevice.ReadMultipleRegister(0, 1);
@@ -67,6 +70,8 @@ namespace ModbusCoreTest
             ModbusTransportService objModbusTransportService = ModbusTransportService.GetInstance("TCPIP", 0, 0);
             try
             {
+                // A request queued without a connection ends FAILED, and the sender goes on.
+                Assert.Equal(enumResponseState.FAILED, DeviceLink.FutureState(ModbusTransportService.Submit(new ModbusRequestFrame(), null)));
                 ModbusFutureResponse objModbusFutureResponse = new ModbusDevice(1, ConnectionInfo.GetInstance("TCPIP", "127.0.0.1", iPort, 3, 500, true)).ReadMultipleRegister(0, 1);
                 Assert.Equal(enumResponseState.FAILED, DeviceLink.FutureState(objModbusFutureResponse));
                 Assert.Equal(enumResponseState.FAILED, objModbusFutureResponse.GetModbusResponseWithoutTimeout().GetState());
