@@ -28,8 +28,10 @@ namespace com.dalrodor.modbus
         /// </summary>
         ushort uTimeout = 15000;
         byte[] byteArrSocketAsynReceived = null;
+        int iReceivedCount = 0;
         bool bDataReceived = false;
         bool bConnected = false;
+        ManualResetEvent objConnectCompleted = new ManualResetEvent(false);
 
         System.IO.Stream objInputStream;
         System.IO.Stream objOutputStream;
@@ -77,9 +79,12 @@ namespace com.dalrodor.modbus
                 objSocketAsyn.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Debug, 1);
                 objSocketAsyn.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
 
+                bConnected = false;
+                objConnectCompleted.Reset();
                 AsyncCallback onconnectcompleted = new AsyncCallback(OnConnectCompleted);
                 objSocketAsyn.BeginConnect(objIPEndPoint, onconnectcompleted, objSocketAsyn);
-                
+                // Waits for OnConnectCompleted, so the flag and the streams are this connect's.
+                objConnectCompleted.WaitOne(uTimeout);
 
             }
             catch (Exception exception)
@@ -94,8 +99,8 @@ namespace com.dalrodor.modbus
 
         
         /// <summary>
-        /// Runs on a thread-pool thread. Both streams wrap the same socket, so closing either
-        /// closes the connection.
+        /// Runs on a thread-pool thread. Both streams wrap the same socket; the output stream owns
+        /// it, so closing that stream closes the connection.
         /// </summary>
         internal void OnConnectCompleted(IAsyncResult ar)
         {
@@ -109,13 +114,17 @@ namespace com.dalrodor.modbus
                     bConnected = true;
                     TraceService("Connected with a " + strIpAddress);
                     objInputStream = new NetworkStream(objSocketAsyn);
-                    objOutputStream = new NetworkStream(objSocketAsyn);
+                    objOutputStream = new NetworkStream(objSocketAsyn, true);
                 }
             }
             catch (Exception exception)
             {
                 TraceService(strIpAddress + " OnConnectCompleted => Exception : " + exception.ToString());
 
+            }
+            finally
+            {
+                objConnectCompleted.Set();
             }
         }
 
@@ -130,6 +139,8 @@ namespace com.dalrodor.modbus
         /// </summary>
         internal byte[] WriteData(byte[] byteArrDataToWrite)
         {
+            // Without a connection null is returned, not the previous reply.
+            byteArrSocketAsynReceived = null;
             try
             {
                 if(objSocketAsyn.Connected)
@@ -139,6 +150,7 @@ namespace com.dalrodor.modbus
                 objSocketAsyn.BeginSend(byteArrDataToWrite, 0, byteArrDataToWrite.Length, 0, objOnDataSend, objSocketAsyn);
 
                 AsyncCallback objOnDataReceived= new AsyncCallback(OnDataReceive);
+                iReceivedCount = 0;
                 objSocketAsyn.BeginReceive(byteArrSocketAsyn, 0, byteArrSocketAsyn.Length, 0, objOnDataReceived, null);
 
                 do {} while (!bDataReceived);
@@ -166,10 +178,16 @@ namespace com.dalrodor.modbus
                 TraceService(" Socket Connection Status : " + objSocketAsyn.Connected);
                 if (objSocketAsyn.Connected)
                 {
-                    // End the read operation.
-                    objSocketAsyn.EndReceive(ar);
-                    // Only the flag is set here; the received bytes stay in byteArrSocketAsyn and
-                    // byteArrSocketAsynReceived is never filled from them in this class.
+                    // End the read operation; until the reply holds its 6-byte MBAP header and the
+                    // length that the header gives, receive the rest after the bytes so far.
+                    int iReceived = objSocketAsyn.EndReceive(ar);
+                    iReceivedCount += iReceived;
+                    if (iReceived > 0 && (iReceivedCount < 6 || iReceivedCount < 6 + (ModbusUtility.bBigEndian ? byteArrSocketAsyn[4] << 8 | byteArrSocketAsyn[5] : byteArrSocketAsyn[5] << 8 | byteArrSocketAsyn[4])))
+                    {
+                        objSocketAsyn.BeginReceive(byteArrSocketAsyn, iReceivedCount, byteArrSocketAsyn.Length - iReceivedCount, 0, new AsyncCallback(OnDataReceive), null);
+                        return;
+                    }
+                    byteArrSocketAsynReceived = ByteUtility.GetTruncatedBytes(byteArrSocketAsyn, iReceivedCount);
                     bDataReceived = true;
                 }
                 else
@@ -194,10 +212,9 @@ namespace com.dalrodor.modbus
                 GeneralUtility.TraceService("MAINSTCPLOG.txt", content);
 
             }
-            catch (Exception exception)
+            catch (Exception)
             {
-                TraceService("Error writing file : " + exception.ToString());
-
+                // The log could not be written; logging that would fail the same way.
             }
         }
         /// <summary>
@@ -223,8 +240,7 @@ namespace com.dalrodor.modbus
         }
 
         /// <summary>
-        /// Without keep-alive every call reconnects and then sleeps 3 seconds to give the
-        /// asynchronous connect time to finish before the stream is used.
+        /// Without keep-alive every call reconnects and then sleeps 3 seconds.
         /// </summary>
         public override Stream GetOutputStream()
         {

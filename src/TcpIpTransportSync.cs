@@ -76,8 +76,10 @@ namespace com.dalrodor.modbus
             catch (Exception exceptionObject)
             {
                 // Every failure, including a DNS failure, is reported through the false return
-                // value and logged, not thrown.
+                // value and logged, not thrown; the socket of a failed connect is closed.
                 bConnected = false;
+                if (objSocketSyn != null)
+                    objSocketSyn.Close();
                 GeneralUtility.TraceService("Aq_TcpIPTransport.txt", strIpAddress + " Connect => Exception : " + exceptionObject.ToString());
             }
             return bConnected;
@@ -90,16 +92,21 @@ namespace com.dalrodor.modbus
 
         internal byte[] WriteData(byte[] byteArrDataToWrite)
         {
+            // If the socket is not connected, or Send or Receive fails, null is returned.
+            byteArrSocketSynReceived = null;
             try
             {
-                // If the socket is not connected, or Send or Receive fails, the reply from the
-                // previous call is returned, or null if there was none.
                 if (objSocketSyn.Connected)
                 {
                     objSocketSyn.Send(byteArrDataToWrite, 0, byteArrDataToWrite.Length, SocketFlags.None);
-                    // A single Receive call takes at most 2048 bytes. A reply split across several
-                    // TCP segments is returned only partly.
-                    int iRecieve = objSocketSyn.Receive(byteArrSocketSyn, 0, byteArrSocketSyn.Length, SocketFlags.None);
+                    // Receives, at most 2048 bytes, until the reply holds its 6-byte MBAP header and
+                    // the length that the header gives, however many TCP segments it came in.
+                    int iRecieve = 0, iCount;
+                    do
+                    {
+                        iCount = objSocketSyn.Receive(byteArrSocketSyn, iRecieve, byteArrSocketSyn.Length - iRecieve, SocketFlags.None);
+                        iRecieve += iCount;
+                    } while (iCount > 0 && (iRecieve < 6 || iRecieve < 6 + (ModbusUtility.bBigEndian ? byteArrSocketSyn[4] << 8 | byteArrSocketSyn[5] : byteArrSocketSyn[5] << 8 | byteArrSocketSyn[4])));
                     byteArrSocketSynReceived = ByteUtility.GetTruncatedBytes(byteArrSocketSyn, iRecieve);
                 }
             }

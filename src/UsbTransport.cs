@@ -91,14 +91,15 @@ namespace com.dalrodor.modbus
 		}
 
 		/// <summary>
-		/// With keep-alive the output stream stays open across requests; without it, it is closed
-		/// here and reopened by the next GetOutputStream.
+		/// With keep-alive the streams stay open across requests; without it, both are closed here
+		/// and reopened by the next GetOutputStream.
 		/// </summary>
 		internal override void ReleaseOutputStream()
 		{
 			if (!GetKeepAlive())
 			{
 				objOutputStream.Close();
+				objInputStream.Close();
 			}
 		}
 
@@ -113,9 +114,9 @@ namespace com.dalrodor.modbus
 			{
 				GeneralUtility.TraceService("MAINSTCPLOG.txt", content);
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
-				TraceService("Error writing file : " + ex.ToString());
+				// The log could not be written; logging that would fail the same way.
 			}
 		}
 

@@ -15,16 +15,16 @@ namespace com.dalrodor.modbus.util
         public static void TraceService(string strFileName, string strContent)
         {
             string strCurrentPath = Application.StartupPath + "\\Log";
-            if (!Directory.Exists(strCurrentPath))
-            {
-                Directory.CreateDirectory(strCurrentPath);
-            }
-
-            strCurrentPath = strCurrentPath + "\\" + strFileName;
-            FileStream fileStreamError;
+            FileStream fileStreamError = null;
             StreamWriter streamWriterError;
             try
             {
+                if (!Directory.Exists(strCurrentPath))
+                {
+                    Directory.CreateDirectory(strCurrentPath);
+                }
+
+                strCurrentPath = strCurrentPath + "\\" + strFileName;
                 // The static lock serialises all writers in this process, across every log file.
                 lock (locker)
                 {
@@ -41,6 +41,11 @@ namespace com.dalrodor.modbus.util
             catch (Exception)
             {
                 // Bypass all the exception occured while writing in the file...
+            }
+            finally
+            {
+                if (fileStreamError != null)
+                    fileStreamError.Close();
             }
         }
 

@@ -44,27 +44,27 @@ namespace ModbusCoreTest
             WriteReadAndWriteOne(new DeviceLink("TCPIP"));
         }
 
+        private static readonly byte[] byteArrReadRegister0 = { 0, 1, 0, 0, 0, 6, 1, 3, 0, 0, 0, 1 };
+
         /// <summary>
-        /// A Modbus TCP reply that comes in pieces is read whole; one that stops after its header
-        /// ends FAILED.
+        /// A device on the listener's one link: to each request to read register 0, which holds 7,
+        /// it answers first in three pieces, then with the header alone. The task ends true when
+        /// the link is closed on the library's side, and faults when that does not come in 3 s.
         /// </summary>
-        [Fact]
-        public void TcpRepliesInPiecesAreReadWholeAndOneCutShortFails()
+        private static Task<bool> ServeRepliesInPieces(TcpListener objListener)
         {
-            TcpListener objListener = new TcpListener(IPAddress.Loopback, 0);
-            objListener.Start();
-            Task.Run(() =>
+            return Task.Run(() =>
             {
                 using (TcpClient objTcpClient = objListener.AcceptTcpClient())
                 {
                     NetworkStream objStream = objTcpClient.GetStream();
-                    byte[] byteArrRequest = new byte[12];
-                    // Register 0 holds 7; the first reply comes in three pieces, the second stops
-                    // after its header.
-                    foreach (int[] iArrPieceEnds in new[] { new[] { 4, 7, 11 }, new[] { 6 } })
+                    objStream.ReadTimeout = 3000;
+                    byte[] byteArrRequest = new byte[byteArrReadRegister0.Length];
+                    foreach (int[] iArrPieceEnds in new[] { new[] { 4, 7, 11 }, new[] { 6 }, new int[0] })
                     {
-                        for (int iRead = 0; iRead < byteArrRequest.Length; )
-                            iRead += objStream.Read(byteArrRequest, iRead, byteArrRequest.Length - iRead);
+                        for (int iRead = 0, iCount; iRead < byteArrRequest.Length; iRead += iCount)
+                            if ((iCount = objStream.Read(byteArrRequest, iRead, byteArrRequest.Length - iRead)) == 0)
+                                return true;
                         byte[] byteArrReply = { byteArrRequest[0], byteArrRequest[1], 0, 0, 0, 5, 1, 3, 2, 0, 7 };
                         int iFrom = 0;
                         foreach (int iTo in iArrPieceEnds)
@@ -74,9 +74,21 @@ namespace ModbusCoreTest
                             iFrom = iTo;
                         }
                     }
-                    Thread.Sleep(1000);
+                    return false;
                 }
             });
+        }
+
+        /// <summary>
+        /// A Modbus TCP reply that comes in pieces is read whole; one that stops after its header
+        /// ends FAILED.
+        /// </summary>
+        [Fact]
+        public void TcpRepliesInPiecesAreReadWholeAndOneCutShortFails()
+        {
+            TcpListener objListener = new TcpListener(IPAddress.Loopback, 0);
+            objListener.Start();
+            ServeRepliesInPieces(objListener);
             ModbusTransportService objModbusTransportService = ModbusTransportService.GetInstance("TCPIP", 0, 0);
             try
             {
@@ -87,6 +99,40 @@ namespace ModbusCoreTest
             finally
             {
                 objModbusTransportService.FlushInstance();
+                objListener.Stop();
+            }
+        }
+
+        /// <summary>
+        /// Both TCP transports' WriteData return the whole reply that came in pieces; the other,
+        /// the library's own, returns null, not the last reply, when the next one fails. The
+        /// asynchronous one hands out its stream once connected and closes the link on release.
+        /// </summary>
+        [Fact]
+        public void TcpTransportsWriteDataAndRelease()
+        {
+            byte[] byteArrReply = { 0, 1, 0, 0, 0, 5, 1, 3, 2, 0, 7 };
+            TcpListener objListener = new TcpListener(IPAddress.Loopback, 0);
+            objListener.Start();
+            int iPort = ((IPEndPoint)objListener.LocalEndpoint).Port;
+            try
+            {
+                ServeRepliesInPieces(objListener);
+                TcpIpTransportSync objSync = (TcpIpTransportSync)ConnectionInfo.GetInstance("TCPIP", "127.0.0.1", iPort, 1, 500, true);
+                Assert.True(objSync.Connect());
+                Assert.Equal(byteArrReply, objSync.WriteData(byteArrReadRegister0));
+                Assert.Null(objSync.WriteData(byteArrReadRegister0));
+                objSync.ReleaseConnection();
+
+                Task<bool> objClosed = ServeRepliesInPieces(objListener);
+                TcpIpTransportAsync objAsync = new TcpIpTransportAsync("TCPIP", "127.0.0.1", iPort, 1, 2000, true);
+                Assert.NotNull(objAsync.GetOutputStream());
+                Assert.Equal(byteArrReply, objAsync.WriteData(byteArrReadRegister0));
+                objAsync.ReleaseConnection();
+                Assert.True(objClosed.Result);
+            }
+            finally
+            {
                 objListener.Stop();
             }
         }

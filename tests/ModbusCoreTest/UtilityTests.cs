@@ -41,6 +41,22 @@ namespace ModbusCoreTest
 
             string[] strArrLines = File.ReadAllLines(Path.Combine(Application.StartupPath, "Log", strFileName));
             Assert.Equal(new[] { "first line", "second line" }, strArrLines);
+
+            // Where the Log folder can't be made (a file stands there), the line is lost, and the
+            // caller goes on.
+            string strLogFolder = Path.Combine(Application.StartupPath, "Log");
+            string strAside = strLogFolder + "_" + Guid.NewGuid().ToString("N");
+            Directory.Move(strLogFolder, strAside);
+            try
+            {
+                File.WriteAllText(strLogFolder, "");
+                GeneralUtility.TraceService(strFileName, "third line");
+            }
+            finally
+            {
+                File.Delete(strLogFolder);
+                Directory.Move(strAside, strLogFolder);
+            }
         }
     }
 }
