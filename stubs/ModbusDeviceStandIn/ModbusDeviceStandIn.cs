@@ -4,7 +4,8 @@
 //   tcp PORT    Modbus TCP (MBAP header) on a loopback port
 //   rtu PATH    Modbus RTU (CRC-16, a frame ends where the line falls silent) on a serial device
 //   ascii PATH  Modbus ASCII (':' hex LRC CR LF) on a serial device
-//   usb PORT    65-byte HID reports on a loopback port, for the HID stand-in (stubs/UsbHid)
+//   usb PORT    HID reports (65 bytes, 64 more for each further report) on a loopback port, for
+//               the HID stand-in (stubs/UsbHid)
 // A port of 0 takes a free one; the port served is printed.
 using System;
 using System.Collections.Generic;

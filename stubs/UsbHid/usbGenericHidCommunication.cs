@@ -1,6 +1,6 @@
 // Stand-in for the USB HID driver library (usbGenericHidCommunications), a Windows driver library
 // that can't be had here. It reaches the device stand-in over loopback, at the port that the
-// environment variable MODBUS_USB_PORT names, and hands on a stream of 65-byte reports.
+// environment variable MODBUS_USB_PORT names, and hands on a stream of HID reports.
 using System;
 using System.IO;
 using System.Net;
