@@ -65,9 +65,9 @@ namespace com.dalrodor.modbus
         }
 
         /// <summary>
-        /// Clearing the flag alone would leave the thread blocked in TryTake with an infinite wait;
-        /// Interrupt wakes it with an exception, which the catch in ThreadRunFunction traces before
-        /// the thread exits.
+        /// Clearing the flag alone would leave the thread in TryTake for up to a second; Interrupt
+        /// wakes it with an exception, which the catch in ThreadRunFunction traces before the
+        /// thread exits.
         /// </summary>
         internal void ShutdownThread()
         {
@@ -90,9 +90,19 @@ namespace com.dalrodor.modbus
                 while (bThreadRunning)
                 {
 
-                    // A timeout of -1 waits forever, so this blocks until a request arrives or the
-                    // thread is interrupted.
-                    bool bRequestStatus = objRequestBlockingCollection.TryTake(out objModbusRequestConnectionResponseInfo, -1);
+                    // Waits a second at most, then looks at bThreadRunning again: a wake-up that the
+                    // queue gave a sender being stopped by Interrupt, and so lost, delays a request
+                    // by that second, not for ever.
+                    bool bRequestStatus = objRequestBlockingCollection.TryTake(out objModbusRequestConnectionResponseInfo, 1000);
+                    if (!bRequestStatus)
+                        continue;
+                    // A sender stopped while it took a request hands it back to the queue: the
+                    // senders that run now may be for another kind of link.
+                    if (!bThreadRunning)
+                    {
+                        objRequestBlockingCollection.Add(objModbusRequestConnectionResponseInfo);
+                        break;
+                    }
                     ModbusFutureResponse objModbusFutureResponse = objModbusRequestConnectionResponseInfo.GetModbusFutureResponse();
                     objConnectionInfo = objModbusRequestConnectionResponseInfo.GetConnectionInfo();
                     ModbusRequestFrame objModbusRequestFrame = objModbusRequestConnectionResponseInfo.GetModbusRequestFrame();

@@ -55,7 +55,9 @@ namespace ModbusCoreTest
             finally
             {
                 File.Delete(strLogFolder);
-                Directory.Move(strAside, strLogFolder);
+                // A trace from another thread may have made the folder again meanwhile.
+                if (!Directory.Exists(strLogFolder))
+                    Directory.Move(strAside, strLogFolder);
             }
         }
     }
