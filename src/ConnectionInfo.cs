@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Ports;
+using com.dalrodor.util;
 
 
 namespace com.dalrodor.modbus
@@ -96,5 +97,14 @@ namespace com.dalrodor.modbus
         /// </summary>
         public abstract System.IO.Stream GetInputStream();
         internal abstract void ReleaseConnection();
+
+        /// <summary>
+        /// True when the first iCount bytes of a Modbus TCP reply hold its 6-byte MBAP header and
+        /// the length that the header gives, in the byte order that bBigEndian sets.
+        /// </summary>
+        internal static bool IsMbapReplyComplete(byte[] byteArrReply, int iCount)
+        {
+            return iCount >= 6 && iCount >= 6 + (ModbusUtility.bBigEndian ? byteArrReply[4] << 8 | byteArrReply[5] : byteArrReply[5] << 8 | byteArrReply[4]);
+        }
     }
 }

@@ -72,9 +72,10 @@ namespace com.dalrodor.modbus
 		/// </summary>
 		internal byte[] GetUsbRequest(byte[] byteArrData)
 		{
-			byte[] byteArrRequest = new byte[1 + 64 * (GetUsbCommand(byteArrData) - 0x80)];
+			byte bCommand = GetUsbCommand(byteArrData);
+			byte[] byteArrRequest = new byte[1 + 64 * (bCommand - 0x80)];
 			byteArrRequest[0] = (byte)0x00;
-			byteArrRequest[1] = GetUsbCommand(byteArrData);
+			byteArrRequest[1] = bCommand;
 
 			for (int i = 0; i < byteArrData.Length; i++)
 			{

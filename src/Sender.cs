@@ -112,12 +112,13 @@ namespace com.dalrodor.modbus
                     GeneralUtility.TraceService("Aq_Sender.txt", " request length : " + byteArrData.Length);
                     objModbusFutureResponse.SetState(enumResponseState.READYTOSEND);
                     byte[] byteArrReceivedData = null;
-                    if (objConnectionInfo != null)
-                        byteArrReceivedData = SendData(objModbusFutureResponse, objConnectionInfo, byteArrData);
                     // The connection is set FREE once, before the response is published, so the
                     // caller's next request may take it as soon as the reply is there.
                     if (objConnectionInfo != null)
+                    {
+                        byteArrReceivedData = SendData(objModbusFutureResponse, objConnectionInfo, byteArrData);
                         objConnectionInfo.SetState(enumState.FREE);
+                    }
                     UpdateFutureResponse(objModbusFutureResponse, byteArrReceivedData);
 
                     if (byteArrReceivedData != null)

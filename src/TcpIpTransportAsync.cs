@@ -182,7 +182,7 @@ namespace com.dalrodor.modbus
                     // length that the header gives, receive the rest after the bytes so far.
                     int iReceived = objSocketAsyn.EndReceive(ar);
                     iReceivedCount += iReceived;
-                    if (iReceived > 0 && (iReceivedCount < 6 || iReceivedCount < 6 + (ModbusUtility.bBigEndian ? byteArrSocketAsyn[4] << 8 | byteArrSocketAsyn[5] : byteArrSocketAsyn[5] << 8 | byteArrSocketAsyn[4])))
+                    if (iReceived > 0 && !IsMbapReplyComplete(byteArrSocketAsyn, iReceivedCount))
                     {
                         objSocketAsyn.BeginReceive(byteArrSocketAsyn, iReceivedCount, byteArrSocketAsyn.Length - iReceivedCount, 0, new AsyncCallback(OnDataReceive), null);
                         return;

@@ -106,7 +106,7 @@ namespace com.dalrodor.modbus
                     {
                         iCount = objSocketSyn.Receive(byteArrSocketSyn, iRecieve, byteArrSocketSyn.Length - iRecieve, SocketFlags.None);
                         iRecieve += iCount;
-                    } while (iCount > 0 && (iRecieve < 6 || iRecieve < 6 + (ModbusUtility.bBigEndian ? byteArrSocketSyn[4] << 8 | byteArrSocketSyn[5] : byteArrSocketSyn[5] << 8 | byteArrSocketSyn[4])));
+                    } while (iCount > 0 && !IsMbapReplyComplete(byteArrSocketSyn, iRecieve));
                     byteArrSocketSynReceived = ByteUtility.GetTruncatedBytes(byteArrSocketSyn, iRecieve);
                 }
             }
