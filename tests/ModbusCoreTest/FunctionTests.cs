@@ -8,13 +8,13 @@ using Xunit;
 namespace ModbusCoreTest
 {
     /// <summary>
-    /// Jobs 5 to 8 over Modbus TCP: device identification, file records, user-defined functions
+    /// Over Modbus TCP: device identification, file records, user-defined functions
     /// and exception replies.
     /// </summary>
     public class FunctionTests
     {
         [Fact]
-        public void Job5_DeviceIdentificationAndUnionOfReplies()
+        public void DeviceIdentificationAndUnionOfReplies()
         {
             using (DeviceLink objLink = new DeviceLink("TCPIP"))
             {
@@ -39,7 +39,7 @@ namespace ModbusCoreTest
         }
 
         [Fact]
-        public void Job6_FileRecordsOneSubRequestAndAList()
+        public void FileRecordsOneSubRequestAndAList()
         {
             using (DeviceLink objLink = new DeviceLink("TCPIP"))
             {
@@ -63,7 +63,7 @@ namespace ModbusCoreTest
         }
 
         [Fact]
-        public void Job7_UserDefinedFunctionRefusedWhileBusy()
+        public void UserDefinedFunctionRefusedWhileBusy()
         {
             using (DeviceLink objLink = new DeviceLink("TCPIP", false))
             {
@@ -111,7 +111,7 @@ namespace ModbusCoreTest
         }
 
         [Fact]
-        public void Job8_ExceptionReply()
+        public void ExceptionReplyGivesItsCode()
         {
             using (DeviceLink objLink = new DeviceLink("TCPIP"))
             {

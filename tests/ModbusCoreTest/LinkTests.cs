@@ -10,7 +10,7 @@ using Xunit;
 namespace ModbusCoreTest
 {
     /// <summary>
-    /// Jobs 1 to 4: write registers, read them back and write one register over each link, and the
+    /// Write registers, read them back and write one register over each link, and the
     /// reply checks that each link rests on.
     /// </summary>
     public class LinkTests
@@ -39,7 +39,7 @@ namespace ModbusCoreTest
         }
 
         [Fact]
-        public void Job1_ModbusTcp()
+        public void WriteReadAndWriteOneOverModbusTcp()
         {
             WriteReadAndWriteOne(new DeviceLink("TCPIP"));
         }
@@ -138,19 +138,19 @@ namespace ModbusCoreTest
         }
 
         [Fact]
-        public void Job2_ModbusRtu()
+        public void WriteReadAndWriteOneOverModbusRtu()
         {
             WriteReadAndWriteOne(new DeviceLink("RTU"));
         }
 
         [Fact]
-        public void Job3_ModbusAsciiWithCharAndLineDelays()
+        public void WriteReadAndWriteOneOverModbusAsciiWithCharAndLineDelays()
         {
             WriteReadAndWriteOne(new DeviceLink("ASCII", true, 2, 20));
         }
 
         [Fact]
-        public void Job4_UsbHid()
+        public void WriteReadAndWriteOneOverUsbHid()
         {
             WriteReadAndWriteOne(new DeviceLink("USB"));
             using (DeviceLink objLink = new DeviceLink("USB"))

@@ -9,12 +9,12 @@ using Xunit;
 namespace ModbusCoreTest
 {
     /// <summary>
-    /// Job 9: the transport service's senders and the future's waits.
+    /// The transport service's senders and the future's waits.
     /// </summary>
     public class TransportServiceTests
     {
         [Fact]
-        public void Job9_OneSenderAndNSendersAnswerUntilFlushed()
+        public void OneSenderAndNSendersAnswerUntilFlushed()
         {
             TcpListener objSilentListener = new TcpListener(IPAddress.Loopback, 0);
             objSilentListener.Start();
@@ -45,7 +45,7 @@ namespace ModbusCoreTest
         }
 
         [Fact]
-        public void Job9_WaitsReturnAtOnceWhenTheReplyIsThere()
+        public void WaitsReturnAtOnceWhenTheReplyIsThere()
         {
             using (DeviceLink objLink = new DeviceLink("TCPIP"))
             {
@@ -60,7 +60,7 @@ namespace ModbusCoreTest
         }
 
         [Fact]
-        public void Job9_LinkWhereNothingListensEndsFailed()
+        public void LinkWhereNothingListensEndsFailed()
         {
             TcpListener objListener = new TcpListener(IPAddress.Loopback, 0);
             objListener.Start();

@@ -9,10 +9,10 @@ namespace ModbusCoreTest
 {
     public class UtilityTests
     {
-        // Job 10. Check values worked out by the Modbus rule: CRC-16 with seed 0xFFFF and the
+        // Check values worked out by the Modbus rule: CRC-16 with seed 0xFFFF and the
         // reflected polynomial 0xA001, sent low byte first; LRC, the two's complement of the byte sum.
         [Fact]
-        public void Job10_ChecksumsAndAddressing()
+        public void ChecksumsAndAddressing()
         {
             Assert.Equal(0x840A, ModbusUtility.GetCrc16(new byte[] { 0x01, 0x03, 0x00, 0x00, 0x00, 0x01 }));
             Assert.Equal(0x1EBB, ModbusUtility.GetCrc16(new byte[] { 0x01, 0x03, 0x27, 0x15, 0x00, 0x03 }));
@@ -31,9 +31,8 @@ namespace ModbusCoreTest
             Assert.Equal(3456, ModbusUtility.GetRecordNumber(23456));
         }
 
-        // Job 11.
         [Fact]
-        public void Job11_TraceServiceAppendsALinePerCall()
+        public void TraceServiceAppendsALinePerCall()
         {
             string strFileName = "Trace_" + Guid.NewGuid().ToString("N") + ".txt";
             GeneralUtility.TraceService(strFileName, "first line");
