@@ -21,7 +21,7 @@ namespace com.dalrodor.modbus
 
         }
 
-     internal static ModbusResponse GetInsance(byte[] byteArrResponseFrame)
+     internal static ModbusResponse GetInstance(byte[] byteArrResponseFrame)
      {
          ModbusResponse objModbusResponse  = new ModbusResponse();
 

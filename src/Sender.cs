@@ -238,7 +238,7 @@ namespace com.dalrodor.modbus
                                 // ModbusResponse.
                                 Byte[] byteArrWithoutHeader = ByteUtility.GetTruncatedBytesStartFrom(byteArrReceivedData, 6, byteArrReceivedData.Length - 6);
                                 GeneralUtility.TraceService("Aq_ModbusResponse.txt", "BBBbyteAray wihtout mbap : " + ByteUtility.ByteArrayToString(byteArrWithoutHeader));
-                                objModbusResponse = ModbusResponse.GetInsance(byteArrWithoutHeader);
+                                objModbusResponse = ModbusResponse.GetInstance(byteArrWithoutHeader);
                                 objModbusFutureResponse.SetModbusResponse(objModbusResponse);
                                 objModbusFutureResponse.SetState(enumResponseState.SUCCESSFULL);
                             }
@@ -247,7 +247,7 @@ namespace com.dalrodor.modbus
                                 GeneralUtility.TraceService("Aq_Sender.txt", "Transaction UnMatched");
                                 // On a mismatch the whole reply, header included, is still handed
                                 // back, only the state differs.
-                                objModbusResponse = ModbusResponse.GetInsance(byteArrReceivedData);
+                                objModbusResponse = ModbusResponse.GetInstance(byteArrReceivedData);
                                 objModbusFutureResponse.SetModbusResponse(objModbusResponse);
                                 objModbusFutureResponse.SetState(enumResponseState.FAILED);
                             }
@@ -266,13 +266,13 @@ namespace com.dalrodor.modbus
                             byteArrReceivedCrc[1] = byteArrReceivedData[byteArrReceivedData.Length - 1];
                             if (byteArrCrc[0] == byteArrReceivedCrc[0] && byteArrCrc[1] == byteArrReceivedCrc[1])
                             {
-                                objModbusResponse = ModbusResponse.GetInsance(byteArrReceivedData);
+                                objModbusResponse = ModbusResponse.GetInstance(byteArrReceivedData);
                                 objModbusFutureResponse.SetModbusResponse(objModbusResponse);
                                 objModbusFutureResponse.SetState(enumResponseState.SUCCESSFULL);
                             }
                             else
                             {
-                                objModbusResponse = ModbusResponse.GetInsance(byteArrReceivedData);
+                                objModbusResponse = ModbusResponse.GetInstance(byteArrReceivedData);
                                 objModbusFutureResponse.SetModbusResponse(objModbusResponse);
                                 objModbusFutureResponse.SetState(enumResponseState.FAILED);
                             }
@@ -289,13 +289,13 @@ namespace com.dalrodor.modbus
                             {
 
 
-                                objModbusResponse = ModbusResponse.GetInsance(byteArrReceivedData);
+                                objModbusResponse = ModbusResponse.GetInstance(byteArrReceivedData);
                                 objModbusFutureResponse.SetModbusResponse(objModbusResponse);
                                 objModbusFutureResponse.SetState(enumResponseState.SUCCESSFULL);
                             }
                             else
                             {
-                                objModbusResponse = ModbusResponse.GetInsance(byteArrReceivedData);
+                                objModbusResponse = ModbusResponse.GetInstance(byteArrReceivedData);
                                 objModbusFutureResponse.SetModbusResponse(objModbusResponse);
                                 objModbusFutureResponse.SetState(enumResponseState.FAILED);
                             }
@@ -306,7 +306,7 @@ namespace com.dalrodor.modbus
 
 
                             // USB replies are accepted as SUCCESSFULL without any check value.
-                            objModbusResponse = ModbusResponse.GetInsance(byteArrReceivedData);
+                            objModbusResponse = ModbusResponse.GetInstance(byteArrReceivedData);
                             objModbusFutureResponse.SetModbusResponse(objModbusResponse);
                             objModbusFutureResponse.SetState(enumResponseState.SUCCESSFULL);
 
@@ -316,7 +316,7 @@ namespace com.dalrodor.modbus
                     else
                     {
                         GeneralUtility.TraceService("Aq_Sender.txt", "Start byteArrRecievedData.Length > 0 = FALSE");
-                        objModbusResponse = ModbusResponse.GetInsance(byteArrReceivedData);
+                        objModbusResponse = ModbusResponse.GetInstance(byteArrReceivedData);
                         objModbusFutureResponse.SetModbusResponse(objModbusResponse);
                         objModbusFutureResponse.SetState(enumResponseState.FAILED);
                         GeneralUtility.TraceService("Aq_Sender.txt", "End byteArrRecievedData.Length > 0 = FALSE");
@@ -325,7 +325,7 @@ namespace com.dalrodor.modbus
                 else
                 {
                     GeneralUtility.TraceService("Aq_Sender.txt", "Start byteArrRecievedData == null");
-                    objModbusResponse = ModbusResponse.GetInsance(byteArrReceivedData);
+                    objModbusResponse = ModbusResponse.GetInstance(byteArrReceivedData);
                     objModbusFutureResponse.SetModbusResponse(objModbusResponse);
                     objModbusFutureResponse.SetState(enumResponseState.FAILED);
                     GeneralUtility.TraceService("Aq_Sender.txt", "End byteArrRecievedData == null");
@@ -336,7 +336,7 @@ namespace com.dalrodor.modbus
                 GeneralUtility.TraceService("Aq_Sender.txt", "Exception update future : " + objException.ToString());
                 // A reply that could not be checked or decoded ends the request FAILED.
                 if (objModbusFutureResponse.GetModbusResponse() == null)
-                    objModbusFutureResponse.SetModbusResponse(ModbusResponse.GetInsance(null));
+                    objModbusFutureResponse.SetModbusResponse(ModbusResponse.GetInstance(null));
                 objModbusFutureResponse.SetState(enumResponseState.FAILED);
             }
         }
