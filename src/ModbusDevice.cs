@@ -27,7 +27,7 @@ namespace com.dalrodor.modbus
         private ModbusRequestFrame objModbusRequestFrame = new ModbusRequestFrame();
 
         /// <summary>
-        /// To Initialize Modbus Devive
+        /// To Initialize Modbus Device
         /// </summary>
         /// <param name="byteDeviceAddress">Device address</param>
         /// <param name="objConnectionInfo">Communication media</param>
@@ -62,21 +62,20 @@ namespace com.dalrodor.modbus
             // BitConverter gives host order, which is little-endian on Windows, so bBigEndian
             // swaps to the wire's high-byte-first order.
             byte[] byteArrRegisterAddress = BitConverter.GetBytes(usRegisterAddress);
-            byte[] byteArrRegisterValues = BitConverter.GetBytes(usRegisterCount);
+            byte[] byteArrRegisterCount = BitConverter.GetBytes(usRegisterCount);
             if (ModbusUtility.bBigEndian)
             {
                 byteArrRegisterAddress = ByteUtility.ReverseBytes(byteArrRegisterAddress);
-                byteArrRegisterValues = ByteUtility.ReverseBytes(byteArrRegisterValues);
+                byteArrRegisterCount = ByteUtility.ReverseBytes(byteArrRegisterCount);
             }
 
-            byte[] byteArrRequestFrame = ByteUtility.Combine(byteArrRegisterAddress, byteArrRegisterValues);
+            byte[] byteArrRequestFrame = ByteUtility.Combine(byteArrRegisterAddress, byteArrRegisterCount);
 
             objModbusRequestFrame.SetData(byteArrRequestFrame);
 
             objConnectionInfo.SetState(enumState.BUSY);
 
-            ModbusFutureResponse futureFame = ModbusTransportService.Submit(objModbusRequestFrame, objConnectionInfo);
-            return futureFame;
+            return ModbusTransportService.Submit(objModbusRequestFrame, objConnectionInfo);
         }
 
         public ModbusFutureResponse WriteMultipleRegister(UInt16 usRegisterAddress, UInt16 usRegisterCount, byte[] byteArrRegisterValues)
@@ -111,8 +110,7 @@ namespace com.dalrodor.modbus
 
             objModbusRequestFrame.SetData(byteArrRegisterAccessInfo);
             objConnectionInfo.SetState(enumState.BUSY);
-            ModbusFutureResponse futureFame = ModbusTransportService.Submit(objModbusRequestFrame, objConnectionInfo);
-            return futureFame;
+            return ModbusTransportService.Submit(objModbusRequestFrame, objConnectionInfo);
         }
 
 
@@ -136,8 +134,7 @@ namespace com.dalrodor.modbus
 
             objModbusRequestFrame.SetData(byteArrRegisterAccessInfo);
             objConnectionInfo.SetState(enumState.BUSY);
-            ModbusFutureResponse futureFame = ModbusTransportService.Submit(objModbusRequestFrame, objConnectionInfo);
-            return futureFame;
+            return ModbusTransportService.Submit(objModbusRequestFrame, objConnectionInfo);
         }
 
         public ModbusFutureResponse ReadEncapsulatedInterfaceTransport(byte byteMeiType, byte byteReadDeviceIdCode, byte byteObjectId)
@@ -155,8 +152,7 @@ namespace com.dalrodor.modbus
             byte[] requestFrame = ByteUtility.Combine(byteArrMeiType, byteArrReadDeviceIdCode, byteArrObjectId);
             objModbusRequestFrame.SetData(requestFrame);
             objConnectionInfo.SetState(enumState.BUSY);
-            ModbusFutureResponse futureFame = ModbusTransportService.Submit(objModbusRequestFrame, objConnectionInfo);
-            return futureFame;
+            return ModbusTransportService.Submit(objModbusRequestFrame, objConnectionInfo);
         }
 
         public ModbusFutureResponse ReadFileRecord(byte byteReferenceType, UInt16 usFileNumber, UInt16 usRecordNumber, UInt16 usRecordLength)
@@ -190,8 +186,7 @@ namespace com.dalrodor.modbus
 
             objModbusRequestFrame.SetData(byteArrRecord);
             objConnectionInfo.SetState(enumState.BUSY);
-            ModbusFutureResponse futureFame = ModbusTransportService.Submit(objModbusRequestFrame, objConnectionInfo);
-            return futureFame;
+            return ModbusTransportService.Submit(objModbusRequestFrame, objConnectionInfo);
         }
 
         public ModbusFutureResponse ReadFileRecord(List<FileRecordRequest> lstFileRecordRequest)
@@ -246,8 +241,7 @@ namespace com.dalrodor.modbus
             objModbusRequestFrame.SetData(byteArrFinalBytes);
             objConnectionInfo.SetState(enumState.BUSY);
 
-            ModbusFutureResponse futureFame = ModbusTransportService.Submit(objModbusRequestFrame, objConnectionInfo);
-            return futureFame;
+            return ModbusTransportService.Submit(objModbusRequestFrame, objConnectionInfo);
         }
 
 
@@ -267,8 +261,7 @@ namespace com.dalrodor.modbus
             objModbusRequestFrame.SetData(byteArrRegisterValues);
 
             objConnectionInfo.SetState(enumState.BUSY);
-            ModbusFutureResponse futureFame = ModbusTransportService.Submit(objModbusRequestFrame, objConnectionInfo);
-            return futureFame;
+            return ModbusTransportService.Submit(objModbusRequestFrame, objConnectionInfo);
         }
 
     }
