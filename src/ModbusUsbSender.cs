@@ -37,10 +37,7 @@ namespace com.dalrodor.modbus
 		internal override byte[] CreateBytes(ModbusRequestFrame objModbusRequestFrame)
 		{
 			byte[] modbusPDUFrame = objModbusRequestFrame.GetRequestFrame();
-			ByteUtility.ByteArrayToString(modbusPDUFrame);
-			byte[] byteArrData = null;
-
-			byteArrData = GetUsbRequest(modbusPDUFrame);
+			byte[] byteArrData = GetUsbRequest(modbusPDUFrame);
 			return byteArrData;
 		}
 
@@ -55,14 +52,12 @@ namespace com.dalrodor.modbus
 		/// </summary>
 		internal override byte[] ReadData(System.IO.Stream objOutputStream)
 		{
-			byte[] byteArrResponseFrame;
-			byteArrResponseFrame = new byte[65];
+			byte[] byteArrResponseFrame = new byte[65];
 			objOutputStream.Read(byteArrResponseFrame, 0, byteArrResponseFrame.Length);
-			byte bCommand = byteArrResponseFrame[1];
 
-			byte[] mbapPDUHeader = new byte[64];
-			Buffer.BlockCopy(byteArrResponseFrame, 2, mbapPDUHeader, 0, mbapPDUHeader.Length - 2);
-			return mbapPDUHeader;
+			byte[] byteArrModbusFrame = new byte[64];
+			Buffer.BlockCopy(byteArrResponseFrame, 2, byteArrModbusFrame, 0, byteArrModbusFrame.Length - 2);
+			return byteArrModbusFrame;
 		}
 
 
@@ -74,7 +69,7 @@ namespace com.dalrodor.modbus
 		{
 			byte bCommand = GetUsbCommand(byteArrData);
 			byte[] byteArrRequest = new byte[1 + 64 * (bCommand - 0x80)];
-			byteArrRequest[0] = (byte)0x00;
+			byteArrRequest[0] = 0x00;
 			byteArrRequest[1] = bCommand;
 
 			for (int i = 0; i < byteArrData.Length; i++)
@@ -89,18 +84,18 @@ namespace com.dalrodor.modbus
 		/// </summary>
 		internal byte GetUsbCommand(byte[] byteArrData)
 		{
-			byte bCommand = (byte)0x81;
+			byte bCommand = 0x81;
 			if ((byteArrData.Length > 63) && (byteArrData.Length <= 127))
 			{
-				bCommand = (byte)0x82;
+				bCommand = 0x82;
 			}
 			else if ((byteArrData.Length > 127) && (byteArrData.Length <= 191))
 			{
-				bCommand = (byte)0x83;
+				bCommand = 0x83;
 			}
 			else if ((byteArrData.Length > 191) && (byteArrData.Length <= 255))
 			{
-				bCommand = (byte)0x84;
+				bCommand = 0x84;
 			}
 			return bCommand;
 		}

@@ -124,18 +124,18 @@ namespace com.dalrodor.modbus
 		/// Maps command byte to report count: 0x81 gives 1 up to 0x84 giving 4; any other byte
 		/// gives 0.
 		/// </summary>
-		internal int getNumberOfReports(byte bCommand)
+		internal int GetNumberOfReports(byte bCommand)
 		{
-			int bUSB_NOOFREPORTS = 0;
-			if (bCommand == (byte)0x81)
-				bUSB_NOOFREPORTS = 1;
-			if (bCommand == (byte)0x82)
-				bUSB_NOOFREPORTS = 2;
-			if (bCommand == (byte)0x83)
-				bUSB_NOOFREPORTS = 3;
-			if (bCommand == (byte)0x84)
-				bUSB_NOOFREPORTS = 4;
-			return bUSB_NOOFREPORTS;
+			int iNoOfReports = 0;
+			if (bCommand == 0x81)
+				iNoOfReports = 1;
+			if (bCommand == 0x82)
+				iNoOfReports = 2;
+			if (bCommand == 0x83)
+				iNoOfReports = 3;
+			if (bCommand == 0x84)
+				iNoOfReports = 4;
+			return iNoOfReports;
 		}
 	}
 }
