@@ -46,8 +46,7 @@ namespace com.dalrodor.modbus
             byteArrDeviceAddress[0] = byteDeviceAddress;
             byte[] byteArrFunctionCode = new byte[1];
             byteArrFunctionCode[0] = byteFunctionCode;
-            byte[] byteArrModbusRequestFrame = null;
-            byteArrModbusRequestFrame = ByteUtility.Combine(byteArrDeviceAddress, byteArrFunctionCode, byteArrData);
+            byte[] byteArrModbusRequestFrame = ByteUtility.Combine(byteArrDeviceAddress, byteArrFunctionCode, byteArrData);
             GeneralUtility.TraceService("Aq_ModbusRequestFrame.txt", " other ");
             return byteArrModbusRequestFrame;
         }

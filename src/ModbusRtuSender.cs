@@ -42,9 +42,7 @@ namespace com.dalrodor.modbus
         internal override Byte[] CreateBytes(ModbusRequestFrame objModbusRequestFrame)
         {
             byte[] byteArrData = objModbusRequestFrame.GetRequestFrame();
-            ByteUtility.ByteArrayToString(byteArrData);
-            byte[] byteArrRequestData = null;
-            byteArrRequestData = GetRtuRequest(byteArrData);
+            byte[] byteArrRequestData = GetRtuRequest(byteArrData);
 
 
             return byteArrRequestData;

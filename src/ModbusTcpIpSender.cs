@@ -70,9 +70,9 @@ namespace com.dalrodor.modbus
             Byte[] byteArrPayload = new byte[usMessageLength];
             try
             {
-                int iPayoadLength = ReadFully(objOutputStream, byteArrPayload);
+                int iPayloadLength = ReadFully(objOutputStream, byteArrPayload);
                 GeneralUtility.TraceService("Aq_ModbusTcpIpSender.txt", " READ BYTE ARRAY : " + ByteUtility.ByteArrayToString(byteArrPayload));
-                if (iPayoadLength < byteArrPayload.Length)
+                if (iPayloadLength < byteArrPayload.Length)
                     return null;
             }
             catch (Exception objException)
@@ -136,10 +136,10 @@ namespace com.dalrodor.modbus
             UInt16 usProtocolId = 0;
             // The MBAP length is the byte count of the frame passed in; Convert throws
             // OverflowException above 65535 bytes.
-            UInt16 usLenght = Convert.ToUInt16(byteArrData.Length);
+            UInt16 usLength = Convert.ToUInt16(byteArrData.Length);
             byte[] byteArrtransactionId = BitConverter.GetBytes(usTransactionIdentifierValue);
             byte[] byteArrProtocolId = BitConverter.GetBytes(usProtocolId);
-            byte[] byteArrLength = BitConverter.GetBytes(usLenght);
+            byte[] byteArrLength = BitConverter.GetBytes(usLength);
             if (ModbusUtility.bBigEndian)
             {
                 byteArrtransactionId = ByteUtility.ReverseBytes(byteArrtransactionId);

@@ -24,8 +24,7 @@ namespace com.dalrodor.modbus
         /// </summary>
         private ModbusTransportService()
         {
-            Sender objSender = null;
-            objListSender.Add(objSender);
+            objListSender.Add(null);
         }
 
         internal static ModbusFutureResponse Submit(ModbusRequestFrame objModbusRequestFrame, ConnectionInfo objConnectionInfo)
@@ -42,7 +41,7 @@ namespace com.dalrodor.modbus
         }
 
         /// <summary>
-        /// To get instance of MModbusTransportService
+        /// To get instance of ModbusTransportService
         /// </summary>
         /// <param name="iCharDelay">delay after every char</param>
         /// <param name="iLineDelay">delay after whole request</param>
