@@ -282,10 +282,10 @@ namespace com.dalrodor.modbus
                             // Treats the last reply byte as the LRC and computes the LRC over
                             // everything before it; for a 5-byte reply, bytes 0 to 3 are checked
                             // against byte 4.
-                            Byte[] byteArrReceivedDataWithOutCrc = new byte[byteArrReceivedData.Length - 1];
-                            Buffer.BlockCopy(byteArrReceivedData, 0, byteArrReceivedDataWithOutCrc, 0, byteArrReceivedDataWithOutCrc.Length);
-                            Byte byteReceivedLrc = ModbusUtility.CalculateLrc(byteArrReceivedDataWithOutCrc);
-                            if (byteReceivedLrc == byteArrReceivedData[byteArrReceivedData.Length - 1])
+                            Byte[] byteArrReceivedDataWithoutLrc = new byte[byteArrReceivedData.Length - 1];
+                            Buffer.BlockCopy(byteArrReceivedData, 0, byteArrReceivedDataWithoutLrc, 0, byteArrReceivedDataWithoutLrc.Length);
+                            Byte byteCalculatedLrc = ModbusUtility.CalculateLrc(byteArrReceivedDataWithoutLrc);
+                            if (byteCalculatedLrc == byteArrReceivedData[byteArrReceivedData.Length - 1])
                             {
 
 
