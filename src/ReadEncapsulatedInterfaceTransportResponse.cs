@@ -31,7 +31,7 @@ namespace com.dalrodor.modbus
                      GeneralUtility.TraceService("Aq_ReadEncapsulatedInterfaceTransportResponse.txt", " byte arrrrrrrtrtestest : " + ByteUtility.ByteArrayToString(byteArr));
 
                      objDataStream.Position = 0;
-            byteMEIType = byte.Parse(objDataStream.ReadByteA().ToString());
+            byteMEIType = objDataStream.ReadByteA();
             byteReadDeviceIdCode = objDataStream.ReadByteA();
             byteConformityLevel = objDataStream.ReadByteA();
             byteMoreFollows = objDataStream.ReadByteA();
@@ -61,12 +61,7 @@ namespace com.dalrodor.modbus
 
               byte byteObjectId = objDataStream.ReadByteA();
 
-              if (byteObjectId == -1)
-                  break;
-              
                GeneralUtility.TraceService("Aq_ReadEncapsulatedInterfaceTransportResponse.txt", " byteread from stream : " + byteObjectId.ToString() + " pos : "  + objDataStream.Position );
-
-               byte byteObject = byteObjectId;
 
                 Int32 iObjectDataLength = objDataStream.ReadByte();
 
@@ -80,11 +75,11 @@ namespace com.dalrodor.modbus
 
                   objDataStream.Read(byteArrObjectValue, 0, iObjectDataLength);
 
-                  GeneralUtility.TraceService("Aq_ReadEncapsulatedInterfaceTransportResponse.txt", " byteobject id =" + byteObject + " object length : " + iObjectDataLength + " byte array :  " + ByteUtility.ByteArrayToString(byteArrObjectValue) + " pos : " + objDataStream.Position);
+                  GeneralUtility.TraceService("Aq_ReadEncapsulatedInterfaceTransportResponse.txt", " byteobject id =" + byteObjectId + " object length : " + iObjectDataLength + " byte array :  " + ByteUtility.ByteArrayToString(byteArrObjectValue) + " pos : " + objDataStream.Position);
 
-                  MEIObject objMEIObject = new MEIObject(byteObject, iObjectDataLength, byteArrObjectValue);
+                  MEIObject objMEIObject = new MEIObject(byteObjectId, iObjectDataLength, byteArrObjectValue);
 
-                  iobjDictionaryMEIObject.Add(byteObject, objMEIObject);
+                  iobjDictionaryMEIObject.Add(byteObjectId, objMEIObject);
                   
 
                

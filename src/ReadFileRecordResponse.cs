@@ -22,7 +22,7 @@ namespace com.dalrodor.modbus
 
           byteArrReversedbyteArray[2]=byteArrResponseFrame[2];
 
-          int intValue = 0;
+          int iBytesReadCount = 0;
           int intTotalBytesCount = byteArrResponseFrame[2];
           int currentPos = 3;
 
@@ -58,12 +58,12 @@ namespace com.dalrodor.modbus
 
                   currentPos += 2;
               }
-              intValue += byteLengthCount;
+              iBytesReadCount += byteLengthCount;
 
-              GeneralUtility.TraceService("Aq_ReadFileRecordResponse.txt", " bytecountot : " + intTotalBytesCount + "  iBytesReadCount : " + intValue);
+              GeneralUtility.TraceService("Aq_ReadFileRecordResponse.txt", " bytecountot : " + intTotalBytesCount + "  iBytesReadCount : " + iBytesReadCount);
 
 
-          } while (intTotalBytesCount - intValue > 0);
+          } while (intTotalBytesCount - iBytesReadCount > 0);
 
           return byteArrReversedbyteArray;
       }
@@ -94,7 +94,7 @@ namespace com.dalrodor.modbus
       {
           lstFileRecordResponse = new List<FileRecordResponse>();
 
-          int count = 0;
+          int iBytesReadCount = 0;
           int totalCount = iByteCount;
 
           do
@@ -141,13 +141,13 @@ namespace com.dalrodor.modbus
 
               GeneralUtility.TraceService("Aq_ReadFileRecordResponse.txt", " RECORDE RESPONSE BYTE AR AFT : " + ByteUtility.ByteArrayToString(byteArrFileRecordsAF));
 
-              count += byteLengthCount;
+              iBytesReadCount += byteLengthCount;
 
-              GeneralUtility.TraceService("Aq_ReadFileRecordResponse.txt", " bytecountot : " + (totalCount  ) + "  iBytesReadCount : " + count);
+              GeneralUtility.TraceService("Aq_ReadFileRecordResponse.txt", " bytecountot : " + (totalCount  ) + "  iBytesReadCount : " + iBytesReadCount);
 
               
 
-          } while (totalCount - count > 0);
+          } while (totalCount - iBytesReadCount > 0);
 
       }
 

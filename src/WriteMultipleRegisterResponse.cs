@@ -40,8 +40,8 @@ namespace com.dalrodor.modbus
             // this frame. The two reads then take the first register address and the register
             // count, in that order.
             SetFrame(byteArrResponseFrame);
-            iRegisterAddress = Convert.ToInt32(objDataStream.ReadShort());
-            iNoOfRegisters = Convert.ToInt32(objDataStream.ReadShort());
+            iRegisterAddress = objDataStream.ReadShort();
+            iNoOfRegisters = objDataStream.ReadShort();
         }
         
         /// <summary>

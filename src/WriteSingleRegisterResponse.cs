@@ -45,8 +45,8 @@ namespace com.dalrodor.modbus
 			GeneralUtility.TraceService("Aq_WriteSingleRegisterResponse.txt", " BYTEARRRESPONSEFRAME : " + ByteUtility.ByteArrayToString(byteArrResponseFrame));
 			SetFrame(byteArrResponseFrame);
 
-			this.iRegisterAddress = Convert.ToInt32(objDataStream.ReadShort());
-			this.iNoOfRegisters = Convert.ToInt32(objDataStream.ReadShort());
+			this.iRegisterAddress = objDataStream.ReadShort();
+			this.iNoOfRegisters = objDataStream.ReadShort();
 		}
 
 		internal int GetRegisterAddress()
