@@ -25,26 +25,26 @@ namespace com.dalrodor.modbus
 
         public Int16 ReadShort()
         {
-            byte[] longBuffer = new byte[2];
+            byte[] byteArrBuffer = new byte[2];
             // Read's return value is ignored, so near the end of the stream the missing bytes stay
             // zero. The result uses BitConverter, which is machine byte order, little-endian on
             // x86.
-            this.Read(longBuffer, 0, 2);
-            return BitConverter.ToInt16(longBuffer, 0);
+            this.Read(byteArrBuffer, 0, 2);
+            return BitConverter.ToInt16(byteArrBuffer, 0);
         }
 
         public Int32 ReadInt()
         {
-            byte[] longBuffer = new byte[4];
-            this.Read(longBuffer, 0, 4);
-            return BitConverter.ToInt32(longBuffer, 0);
+            byte[] byteArrBuffer = new byte[4];
+            this.Read(byteArrBuffer, 0, 4);
+            return BitConverter.ToInt32(byteArrBuffer, 0);
         }
 
         public Int64 ReadLong()
         {
-            byte[] longBuffer = new byte[8];
-            this.Read(longBuffer, 0, 8);
-            return BitConverter.ToInt64(longBuffer, 0);
+            byte[] byteArrBuffer = new byte[8];
+            this.Read(byteArrBuffer, 0, 8);
+            return BitConverter.ToInt64(byteArrBuffer, 0);
         }
 
         public float ReadFloat(byte[] byteArrFloat)

@@ -27,7 +27,7 @@ namespace com.dalrodor.util
         /// Fills crc_table on every call; GetCrc16 calls this before each computation, so the table
         /// is never read unfilled.
         /// </summary>
-        private static void  CrcModbus()
+        private static void  FillCrcTable()
         {
             crc_table[0] = 0;
             crc_table[1] = 0xc1;
@@ -552,7 +552,7 @@ namespace com.dalrodor.util
         {
             // Rebuilds the whole table on each call, so it stays correct even if nothing else ever
             // initialised it.
-            CrcModbus();
+            FillCrcTable();
             // Both halves of the CRC register start at 0xFF, giving a seed of 0xFFFF.
             int uchcrchi = 0xff;
             int uchcrclo = 0xff;
@@ -576,8 +576,6 @@ namespace com.dalrodor.util
         /// <returns></returns>
         public static byte CalculateLrc(byte[] data)
         {
-            // hexData is built but never read afterwards.
-            string hexData = ByteUtility.ByteArrayToString(data);
             byte check = 0;
             foreach (byte by in data)
             {
@@ -622,17 +620,17 @@ namespace com.dalrodor.util
                 else
                 {
                     // The next lower bound is the old upper bound plus one, so 9999 becomes 10000.
-                    int iLowerBaseIncreased = Convert.ToInt32(usUpperBoundary) + Convert.ToInt32(usCounter);
+                    int iLowerBaseIncreased = usUpperBoundary + usCounter;
                     usLowerBoundary = Convert.ToUInt16(iLowerBaseIncreased);
 
                     // The upper bound stops at 65535, the last address.
-                    int iFileCountIncreased = Convert.ToInt32(usUpperBoundary) + Convert.ToInt32(iBlockAddress);
-                    usUpperBoundary = Convert.ToUInt16(Math.Min(iFileCountIncreased, UInt16.MaxValue));
+                    int iUpperBoundaryIncreased = usUpperBoundary + iBlockAddress;
+                    usUpperBoundary = Convert.ToUInt16(Math.Min(iUpperBoundaryIncreased, UInt16.MaxValue));
 
                     iFileCount = iFileCount + 1;
                 }
             }
-            int iOffset = Convert.ToInt32(usAddress) - Convert.ToInt32(usLowerBoundary);
+            int iOffset = usAddress - usLowerBoundary;
             ushort usOffset = Convert.ToUInt16(iOffset);
             usArriRegFileNoOffset[0] = Convert.ToUInt16(iFileCount);
             usArriRegFileNoOffset[1] = usOffset;
@@ -644,8 +642,7 @@ namespace com.dalrodor.util
         /// </summary>
         public static ushort GetFileNumber(int iRegisterAddress)
         {
-            ushort usFileNumber = 0;
-            usFileNumber = (ushort)(iRegisterAddress / usNoOfRegisterPerFile);
+            ushort usFileNumber = (ushort)(iRegisterAddress / usNoOfRegisterPerFile);
 
             return usFileNumber;
         }
@@ -656,9 +653,7 @@ namespace com.dalrodor.util
         /// </summary>
         public static ushort GetRecordNumber(int iRegisterAddress)
         {
-            ushort usRecordNumber = 0;
-
-            usRecordNumber = (ushort)(iRegisterAddress % usNoOfRegisterPerFile);
+            ushort usRecordNumber = (ushort)(iRegisterAddress % usNoOfRegisterPerFile);
 
             return usRecordNumber;
         }
