@@ -24,6 +24,7 @@ namespace ModbusDeviceStandIn
         private readonly string[] strArrIdentification = { "DeviceMaker", "MB-100", "V1.2" };
         private TcpListener objTcpListener;
         private SerialPort objSerialPort;
+        private Thread objThread;
         private volatile bool bStopped;
 
         public static void Main(string[] args)
@@ -58,7 +59,7 @@ namespace ModbusDeviceStandIn
             {
                 throw new ArgumentException("link is tcp, rtu, ascii or usb: " + strLink);
             }
-            Thread objThread = new Thread(objServe);
+            objThread = new Thread(objServe);
             objThread.IsBackground = true;
             objThread.Start();
             return iPort;
@@ -70,7 +71,12 @@ namespace ModbusDeviceStandIn
             if (objTcpListener != null)
                 objTcpListener.Stop();
             if (objSerialPort != null)
+            {
                 objSerialPort.Close();
+                // A read in flight when the port closes goes on by the port's file number, which the
+                // next port opened takes: the serving thread ends before that port can be opened.
+                objThread.Join();
+            }
         }
 
         private void ServeConnections(bool bTcp)
