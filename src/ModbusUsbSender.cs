@@ -68,7 +68,7 @@ namespace com.dalrodor.modbus
 		internal byte[] GetUsbRequest(byte[] byteArrData)
 		{
 			byte bCommand = GetUsbCommand(byteArrData);
-			byte[] byteArrRequest = new byte[1 + 64 * (bCommand - 0x80)];
+			byte[] byteArrRequest = new byte[1 + 64 * UsbTransport.GetNumberOfReports(bCommand)];
 			byteArrRequest[0] = 0x00;
 			byteArrRequest[1] = bCommand;
 

@@ -124,7 +124,7 @@ namespace com.dalrodor.modbus
 		/// Maps command byte to report count: 0x81 gives 1 up to 0x84 giving 4; any other byte
 		/// gives 0.
 		/// </summary>
-		internal int GetNumberOfReports(byte bCommand)
+		internal static int GetNumberOfReports(byte bCommand)
 		{
 			int iNoOfReports = 0;
 			if (bCommand == 0x81)
